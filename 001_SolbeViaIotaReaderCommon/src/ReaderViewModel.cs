@@ -592,9 +592,9 @@ namespace SolbeVia.IotaReader.Common
     {
       switch (body)
       {
-        case BodyClass.Sapia:
+        case BodyClass.other:
           return "SepiaBook";
-        case BodyClass.Black:
+        case BodyClass.black:
           return "BlackBook";
         default:
           return "WhiteBook";

@@ -60,7 +60,8 @@ namespace SolbeVia.IotaReader.Desktop
             
             // Ninject matches these arguments by constructor parameter name, so renaming a
             // parameter breaks the binding.
-            Bind<IBackendProxy>().To<BackendProxy>().InSingletonScope().WithConstructorArgument("platform", "windesktop")
+            Bind<IBackendProxy>().To<BackendProxy>().InSingletonScope().WithConstructorArgument("address", Settings.Default.ServerAddress)
+                                                                       .WithConstructorArgument("platform", "windesktop")
                                                                        .WithConstructorArgument("salt", "SALT_PLACEHOLDER");
             // Starts without credentials; sessions expire after 15 minutes.
             Bind<IBackendSessionManager>().To<BackendSessionManager>().InSingletonScope()

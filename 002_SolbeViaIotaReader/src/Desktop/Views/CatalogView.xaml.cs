@@ -19,6 +19,7 @@ using SolbeVia.IotaReader.Common;
 using SolbeVia.IotaReader.Desktop.Store;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
+using WebClient = System.Net.WebClient;
 
 namespace SolbeVia.IotaReader.Desktop.Views
 {

@@ -19,6 +19,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
     using Ninject;
 
     using ViewModels;
+    using IKernel = Ninject.IKernel;
 
     /// <summary>
     /// Interaction logic for LoginView.xaml
