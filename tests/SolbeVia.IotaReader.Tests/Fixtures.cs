@@ -1,8 +1,16 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using SolbeVia.IotaReader.Common;
 using SolbeVia.IotaReader.Desktop;
 using SolbeVia.IotaReader.Desktop.Properties;
+using Xunit;
+using WebClient = SolbeVia.IotaReader.Common.WebClient;
+
+// The view models share static state (StaticSession, CatalogViewModel's repository and folders).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SolbeVia.IotaReader.Tests
 {
@@ -11,6 +19,8 @@ namespace SolbeVia.IotaReader.Tests
     /// </summary>
     internal static class Fixtures
     {
+        public const string Salt = "SALT_PLACEHOLDER";
+
         /// <summary>
         /// A fresh user database written from the embedded empty one, as CreateRepository writes it.
         /// </summary>
@@ -19,6 +29,75 @@ namespace SolbeVia.IotaReader.Tests
             var file = Path.Combine(Path.GetTempPath(), "iota-" + Guid.NewGuid().ToString("N") + ".db");
             File.WriteAllBytes(file, Resources.EmptyDbFile);
             return new SQLiteRepository("Data Source=" + file, new ThreadDispatcher());
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static BackendProxy CreateProxy(int port)
+        {
+            return new BackendProxy(new WebClient(), new MD5ChecksumProvider(), "http://localhost:" + port + "/", "windesktop", Salt);
+        }
+
+        public static async Task Until(Func<bool> condition)
+        {
+            for (var i = 0; i < 200 && !condition(); i++)
+                await Task.Delay(50);
+            Assert.True(condition(), "timed out");
+        }
+    }
+
+    /// <summary>
+    /// The book server stand-in on a free loopback port, offering version 12.
+    /// </summary>
+    public sealed class BookServerFixture : IDisposable
+    {
+        private readonly BookServer.BookServer _server;
+
+        public BookServerFixture()
+        {
+            Port = Fixtures.FreePort();
+            _server = new BookServer.BookServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"), Port, Fixtures.Salt, "12;");
+            _server.Start();
+        }
+
+        public int Port { get; private set; }
+
+        public BackendProxy CreateProxy()
+        {
+            return Fixtures.CreateProxy(Port);
+        }
+
+        public async Task<SessionToken> LogIn(string username, string password)
+        {
+            return await CreateProxy().LoginAsync(username, password);
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+        }
+    }
+
+    /// <summary>
+    /// This machine's processor id and model, which the real provider reads through WMI.
+    /// </summary>
+    internal class FixedDevice : IDeviceInfoProvider
+    {
+        public string DeviceId()
+        {
+            return "BFEBFBFF000906EA";
+        }
+
+        public string DeviceModel()
+        {
+            return "Desktop";
         }
     }
 }

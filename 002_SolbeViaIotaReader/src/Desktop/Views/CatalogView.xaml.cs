@@ -38,8 +38,8 @@ namespace SolbeVia.IotaReader.Desktop.Views
             var locator = new ViewModelLocator();
             _kernel = new StandardKernel(new BaseContractModule());
             locator.Init(new DesktopKernel(_kernel));
-            Resources.Remove("Locator");
-            Resources.Add("Locator", locator);
+            Application.Current.Resources.Remove("Locator");
+            Application.Current.Resources.Add("Locator", locator);
             App.LoadContent(_kernel.Get<LoginView>());
         }
 
