@@ -241,6 +241,17 @@ namespace SolbeVia.IotaReader.Desktop.Views
             Application.Current.Shutdown();
         }
 
+        private void Button_About_Click(object sender, RoutedEventArgs e)
+        {
+            MenuToggle.IsChecked = false;
+            AboutModal.Visibility = Visibility.Visible;
+        }
+
+        private void AboutModal_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            AboutModal.Visibility = Visibility.Collapsed;
+        }
+
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
 
