@@ -170,6 +170,7 @@ namespace SolbeVia.IotaReader.Common
         GoToChapterImpl(_currentChapter, goToLastPage);
         goToLastPage = false;
         PageChanged();
+        UpdateReadProgress();
         _messenger.Send(new GenericMessage<ChapterChange>(chapterChange));
         _currentChapter.IsSelected = true;
         
@@ -342,25 +343,8 @@ namespace SolbeVia.IotaReader.Common
           var ancestor = Ancestor(start, end);
           if (ancestor != null)
           {
-            while (start != null)
-            {
-              start = start.ParentNode;
-              if (start == null) break;
-              if (Level(start) - Level(ancestor) > 1)
-              {
-                continue;
-              }
-              break;
-            }
-            while (end != null)
-            {
-              end = end.ParentNode;
-              if (end != null && Level(end) - Level(ancestor) > 1)
-              {
-                continue;
-              }
-              break;
-            }
+            while (Level(start) - Level(ancestor) > 1) start = start.ParentNode;
+            while (Level(end) - Level(ancestor) > 1) end = end.ParentNode;
             if (start != null && end != null && ancestor == Ancestor(start, end))
             {
               if (start == end && start == ancestor)

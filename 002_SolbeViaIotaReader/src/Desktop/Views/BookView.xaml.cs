@@ -225,11 +225,11 @@ namespace SolbeVia.IotaReader.Desktop.Views
                  // _valuePage, that value is used once and then cleared.
                  if (_valuePage == 0 && PagesList.ItemExists(_lastChapterId))
                  {
-                     BookReaderWeb.InvokeScript("showslider", TotalPages(), CurrPage(_v), ViewModel.CurrentChapter.Title);
+                     BookReaderWeb.InvokeScript("showSlider", TotalPages(), CurrPage(_v), ViewModel.CurrentChapter.Title);
                  }
                  else if (PagesList.ItemExists(_lastChapterId) && _valuePage != 0)
                  {
-                     BookReaderWeb.InvokeScript("showslider", TotalPages(), _valuePage, ViewModel.CurrentChapter.Title);
+                     BookReaderWeb.InvokeScript("showSlider", TotalPages(), _valuePage, ViewModel.CurrentChapter.Title);
                      _valuePage = 0;
                  }
                  else
@@ -237,7 +237,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
                      // Waits until the dispatcher has processed the pending work at ContextIdle
                      // priority, so that the page counts are current before the slider is drawn.
                      Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ContextIdle);
-                     BookReaderWeb.InvokeScript("showslider", TotalPages(), CurrPage(0), ViewModel.CurrentChapter.Title);
+                     BookReaderWeb.InvokeScript("showSlider", TotalPages(), CurrPage(0), ViewModel.CurrentChapter.Title);
                  }
              };
 

@@ -1,0 +1,187 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using GalaSoft.MvvmLight.Messaging;
+using SolbeVia.IotaReader.Common;
+using SolbeVia.IotaReader.Desktop;
+using Xunit;
+
+namespace SolbeVia.IotaReader.Tests
+{
+    /// <summary>
+    /// The reader as the program joins it: a book synced, downloaded and chosen in the catalogue
+    /// reaches ReaderViewModel and BrowserEvents through the messenger, over one SQLite file.
+    /// </summary>
+    public class ReaderTests : IClassFixture<BookServerFixture>
+    {
+        private readonly Messenger _messenger = new Messenger();
+        private readonly SQLiteRepository _repository = Fixtures.CreateRepository();
+        private readonly CatalogViewModel _catalog;
+        private readonly ReaderViewModel _reader;
+        private readonly BrowserEvents _browserEvents;
+        private readonly CryptoProvider _crypto;
+
+        public ReaderTests(BookServerFixture server)
+        {
+            var session = new BackendSessionManager(server.CreateProxy(), "ann", "secret", TimeSpan.FromMinutes(15));
+            session.RefreshSession().Wait();
+            _repository.WritePrivateKeyAsync(server.CreateProxy().GetPrivateKeyAsync(session.Session).Result).Wait();
+            var crypto = _crypto = new CryptoProvider(session);
+            _catalog = new CatalogViewModel(_repository, server.CreateProxy(), session, new TableOfContentReader(), crypto, new ThreadDispatcher(), _messenger);
+            _reader = new ReaderViewModel(_messenger, new ThreadDispatcher(), crypto, _repository, new DesktopConfigProvider());
+            _reader.ItemEvent = () => { };
+            _reader.PageEvent = page => { };
+            _browserEvents = new BrowserEvents(_messenger, _repository);
+        }
+
+        private async Task<LibraryItem> Open(Action<LibraryItem> before = null)
+        {
+            await Fixtures.Until(() => _catalog.LibraryItems.Count == 4 && !_catalog.IsBusy);
+            var item = _catalog.LibraryItems.Cast<LibraryItem>().Single(i => i.Title == "The Salt Road Home");
+            _catalog.DownloadCommand.Execute(item);
+            await Fixtures.Until(() => item.IsDownloaded && !item.IsDownloading);
+            if (before != null)
+            {
+                item.Chapters.Clear();
+                before(item);
+            }
+            _catalog.ChooseItemCommand.Execute(item);
+            await Fixtures.Until(() => _reader.ChapterContent != null);
+            return item;
+        }
+
+        private Chapter ChapterOf(string source)
+        {
+            return _reader._chapters.Single(c => c.Source == source);
+        }
+
+        [Fact]
+        public async Task OpeningABookShowsItsFirstPageWithStyleNotesAndImages()
+        {
+            var item = await Open();
+
+            Assert.Equal("cover.html", _reader.CurrentChapter.Source);
+            Assert.Contains("class=\"Cover\"", _reader.ChapterContent);
+            Assert.Contains("data:image/jpg;base64,", _reader.ChapterContent);
+            Assert.Contains("a.noteref", _reader.ChapterContent);
+            Assert.Contains("small archipelago north of the harbour", _reader.ChapterContent);
+            Assert.DoesNotContain("*****", _reader.ChapterContent);
+            var chapter = ChapterOf("chapter1.html");
+            var counted = _reader.FormatChapterContent2(_reader.GetChapterContent(chapter), chapter.Id);
+            Assert.DoesNotContain("*****", counted);
+            Assert.Contains("parseInt('" + chapter.Id + "', 10)", counted);
+            Assert.NotEqual(DateTime.MinValue, (await _repository.GetAsync<LibraryItem>(item.Id)).OpenDate);
+        }
+
+        [Fact]
+        public async Task MovingOnStoresTheChapterPageAndProgressAndReopensThere()
+        {
+            var item = await Open();
+
+            _reader.NextChapterCommand.Execute(null);
+            await Fixtures.Until(() => _reader.ChapterContent.Contains("the grey harbour wall"));
+            _reader.CurrentPage = 3;
+
+            var chapter = ChapterOf("chapter1.html");
+            Assert.Same(chapter, _reader.CurrentChapter);
+            await Fixtures.Until(() => _repository.GetAsync<LibraryItem>(item.Id).Result.LastPageNumber == 3);
+            var stored = await _repository.GetAsync<LibraryItem>(item.Id);
+            Assert.Equal(chapter.Id, stored.LastChapterId);
+            Assert.Equal(16, stored.ReadProgress);
+
+            _messenger.Unregister(_reader);
+            var reopened = new ReaderViewModel(_messenger, new ThreadDispatcher(), _crypto, _repository, new DesktopConfigProvider());
+            reopened.ItemEvent = () => { };
+            _catalog.ChooseItemCommand.Execute(stored);
+            await Fixtures.Until(() => reopened.ChapterContent != null);
+            Assert.Equal("chapter1.html", reopened.CurrentChapter.Source);
+            Assert.Equal(3, reopened.CurrentPage);
+        }
+
+        [Fact]
+        public async Task SearchListsAndHighlightsThePhraseOnlyForThreeToFiftyCharacters()
+        {
+            await Open();
+
+            _reader.SearchCommand.Execute("ha");
+            await Task.Delay(500);
+            Assert.Empty(_reader.SearchResults);
+
+            _reader.SearchCommand.Execute("the grey harbour wall");
+            await Fixtures.Until(() => _reader.SearchResults.Count == 2 && !_reader.IsSearchInProgress);
+            Assert.Equal(new[] { "chapter1.html", "chapter3.html" }, _reader.SearchResults.Select(r => r.Chapter.Source));
+            Assert.Contains("SearchResult " + _reader.SearchResults[0].MagicClass, ChapterOf("chapter1.html").Content);
+
+            _reader.CurrentSearchResult = _reader.SearchResults[1];
+            await Fixtures.Until(() => _reader.ChapterContent.Contains("SearchResult"));
+            Assert.Same(ChapterOf("chapter3.html"), _reader.CurrentChapter);
+
+            _reader.ClearSearchCommand.Execute(null);
+            Assert.Empty(_reader.SearchResults);
+            Assert.Null(ChapterOf("chapter1.html").Content);
+        }
+
+        [Fact]
+        public async Task APhraseAcrossANoteLinkIsFoundOnce()
+        {
+            await Open();
+
+            _reader.SearchCommand.Execute("grandfather. 1");
+
+            await Fixtures.Until(() => _reader.SearchResults.Count == 1 && !_reader.IsSearchInProgress);
+            Assert.Equal("chapter3.html", _reader.SearchResults[0].Chapter.Source);
+            Assert.Contains("<a href=\"notes.html#n1\" class=\"noteref\"><span class='SearchResult SearchResult1'>1</span></a>", ChapterOf("chapter3.html").Content);
+        }
+
+        [Fact]
+        public async Task ABookmarkAndANoteSavedForTheAnnouncedChapterComeBackWithTheBook()
+        {
+            var item = await Open();
+            _reader.NextChapterCommand.Execute(null);
+            await Fixtures.Until(() => _reader.CurrentChapter.Source == "chapter1.html");
+
+            _browserEvents.SaveBookmark(new Bookmark { Position = 120 });
+            _browserEvents.SaveNote(new Note { Position = 40, Text = "mail boat" });
+
+            var chapter = (await _repository.GetChaptersAsync(item)).Single(c => c.Source == "chapter1.html");
+            Assert.Equal(120, Assert.Single(chapter.Bookmarks).Position);
+            Assert.Equal("mail boat", Assert.Single(chapter.Notes).Text);
+            Assert.Equal(120, Assert.Single(_browserEvents.GetBookmarks()).Position);
+        }
+
+        [Fact]
+        public async Task ReadAloudKeepsWhichPageItHasTextFor()
+        {
+            await Open();
+            _reader.CurrentPage = 2;
+
+            _reader.WriteTextCommand.Execute("Maren Holt woke before the gulls.");
+            await Fixtures.Until(() => _repository.GetTextAsync() != string.Empty);
+            _reader.GetTextCommand.Execute(null);
+
+            Assert.Equal(_reader.CurrentChapter.Id + "_2", _reader.CurrentText);
+        }
+
+        [Fact]
+        public async Task ReadingSettingsApplyToTheNextChapter()
+        {
+            await Open();
+            var config = new DesktopConfigProvider();
+            var theme = config.BodyClass;
+            try
+            {
+                _reader.UpdateBodyClassCommand.Execute(BodyClass.black);
+                _reader.NextChapterCommand.Execute(null);
+                await Fixtures.Until(() => _reader.ChapterContent.Contains("the grey harbour wall"));
+
+                Assert.Equal(BodyClass.black, new DesktopConfigProvider().BodyClass);
+                Assert.Contains("class=\"BlackBook\"", _reader.ChapterContent);
+            }
+            finally
+            {
+                config.BodyClass = theme;
+                config.Save();
+            }
+        }
+    }
+}
