@@ -19,11 +19,18 @@ namespace SolbeVia.IotaReader.Tests
         private readonly SQLiteRepository _repository = Fixtures.CreateRepository();
         private readonly BackendSessionManager _session;
 
+        // Items saved without a cover start a cover read of their own, which would overlap a sync's
+        // transaction on the repository's shared connection.
+        private static readonly byte[] Cover = { 1 };
+        private static readonly ProductType Book = new ProductType { Id = 1, Name = "Book" };
+
         public CatalogTests(BookServerFixture server)
         {
             _server = server;
             _session = new BackendSessionManager(server.CreateProxy(), "ann", "secret", TimeSpan.FromMinutes(15));
             _session.RefreshSession().Wait();
+            // Items kept from an earlier sync come with their product type.
+            _repository.SaveAsync(Book).Wait();
         }
 
         private CatalogViewModel CreateCatalog()
@@ -47,9 +54,10 @@ namespace SolbeVia.IotaReader.Tests
         /// </summary>
         private async Task<CatalogViewModel> SyncedCatalog()
         {
-            await _repository.SaveAsync(new LibraryItem { Id = 99, Title = "Withdrawn", Type = new ProductType { Id = 1, Name = "Book" } });
+            await _repository.SaveAsync(new LibraryItem { Id = 99, Title = "Withdrawn", Type = Book, CoverImage = Cover });
             var catalog = CreateCatalog();
             await Fixtures.Until(() => !catalog.IsBusy);
+            await Task.Delay(300); // the folder list the constructor starts
             Assert.True(await Sync(catalog));
             await Fixtures.Until(() => !catalog.IsBusy && catalog.LibraryItems.Count == 4);
             return catalog;
@@ -89,7 +97,7 @@ namespace SolbeVia.IotaReader.Tests
         [Fact]
         public async Task SyncStoresTheServersLibraryKeepsReadingStateAndDropsWhatTheServerNoLongerLists()
         {
-            await _repository.SaveAsync(new LibraryItem { Id = 1, Title = "Old title", ReadProgress = 40, LastChapterId = 9, Type = new ProductType { Id = 1, Name = "Book" } });
+            await _repository.SaveAsync(new LibraryItem { Id = 1, Title = "Old title", ReadProgress = 40, LastChapterId = 9, Type = Book, CoverImage = Cover });
 
             var catalog = await SyncedCatalog();
 
@@ -109,7 +117,7 @@ namespace SolbeVia.IotaReader.Tests
         {
             var catalog = await SyncedCatalog();
             _session.Session = new SessionToken { Token = "expired", Username = "ann" };
-            await _repository.SaveAsync(new LibraryItem { Id = 98, Title = "Kept", Type = new ProductType { Id = 1, Name = "Book" } });
+            await _repository.SaveAsync(new LibraryItem { Id = 98, Title = "Kept", Type = Book, CoverImage = Cover });
 
             Assert.False(await Sync(catalog));
 

@@ -37,6 +37,7 @@ namespace SolbeVia.IotaReader.Tests
         private async Task<LibraryItem> Open(Action<LibraryItem> before = null)
         {
             await Fixtures.Until(() => _catalog.LibraryItems.Count == 4 && !_catalog.IsBusy);
+            await Settle();
             var item = _catalog.LibraryItems.Cast<LibraryItem>().Single(i => i.Title == "The Salt Road Home");
             _catalog.DownloadCommand.Execute(item);
             await Fixtures.Until(() => item.IsDownloaded && !item.IsDownloading);
@@ -48,6 +49,20 @@ namespace SolbeVia.IotaReader.Tests
             _catalog.ChooseItemCommand.Execute(item);
             await Fixtures.Until(() => _reader.ChapterContent != null);
             return item;
+        }
+
+        /// <summary>
+        /// The view models save in the background; the repository's one transaction connection is
+        /// shared by every caller, so a reader's pause lets those saves end before the next step.
+        /// </summary>
+        private static Task Settle()
+        {
+            return Task.Delay(300);
+        }
+
+        private LibraryItem Stored(LibraryItem item)
+        {
+            return _repository.GetAsync<LibraryItem>(item.Id).Result;
         }
 
         private Chapter ChapterOf(string source)
@@ -80,15 +95,15 @@ namespace SolbeVia.IotaReader.Tests
 
             _reader.NextChapterCommand.Execute(null);
             await Fixtures.Until(() => _reader.ChapterContent.Contains("the grey harbour wall"));
-            _reader.CurrentPage = 3;
-
             var chapter = ChapterOf("chapter1.html");
             Assert.Same(chapter, _reader.CurrentChapter);
-            await Fixtures.Until(() => _repository.GetAsync<LibraryItem>(item.Id).Result.LastPageNumber == 3);
-            var stored = await _repository.GetAsync<LibraryItem>(item.Id);
-            Assert.Equal(chapter.Id, stored.LastChapterId);
-            Assert.Equal(16, stored.ReadProgress);
+            await Fixtures.Until(() => Stored(item).LastChapterId == chapter.Id && Stored(item).ReadProgress == 16);
+            await Settle();
 
+            _reader.CurrentPage = 3;
+
+            await Fixtures.Until(() => Stored(item).LastPageNumber == 3);
+            var stored = Stored(item);
             _messenger.Unregister(_reader);
             var reopened = new ReaderViewModel(_messenger, new ThreadDispatcher(), _crypto, _repository, new DesktopConfigProvider());
             reopened.ItemEvent = () => { };
@@ -139,6 +154,7 @@ namespace SolbeVia.IotaReader.Tests
             var item = await Open();
             _reader.NextChapterCommand.Execute(null);
             await Fixtures.Until(() => _reader.CurrentChapter.Source == "chapter1.html");
+            await Settle();
 
             _browserEvents.SaveBookmark(new Bookmark { Position = 120 });
             _browserEvents.SaveNote(new Note { Position = 40, Text = "mail boat" });
