@@ -15,9 +15,6 @@ namespace Ninject
         private readonly List<INinjectModule> _modules = new List<INinjectModule>();
         private readonly List<Binding> _bindings = new List<Binding>();
 
-        [ThreadStatic]
-        private static HashSet<Type> _activating;
-
         public StandardKernel(params INinjectModule[] modules)
         {
             Load(modules);
@@ -81,11 +78,6 @@ namespace Ninject
             if (ctor == null)
                 throw new ActivationException("Cannot activate " + type.FullName + ": it has no public constructor.");
 
-            if (_activating == null)
-                _activating = new HashSet<Type>();
-            if (!_activating.Add(type))
-                throw new ActivationException("Cannot activate " + type.FullName + ": cyclic dependency.");
-
             try
             {
                 object[] values = ctor.GetParameters()
@@ -97,10 +89,6 @@ namespace Ninject
             {
                 ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 throw;
-            }
-            finally
-            {
-                _activating.Remove(type);
             }
         }
     }
