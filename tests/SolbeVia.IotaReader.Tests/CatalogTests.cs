@@ -222,7 +222,7 @@ namespace SolbeVia.IotaReader.Tests
         [Fact]
         public async Task ARolledBackTransactionLeavesNothingBehind()
         {
-            var item = new LibraryItem { Id = 7, Title = "Draft" };
+            var item = new LibraryItem { Id = 7, Title = "Draft", CoverImage = Cover };
             _repository.BeginTransaction();
             await _repository.SaveAsync(item);
             await _repository.SaveAsync(new Chapter { Title = "One", Source = "one.html", LibraryItem = item });
