@@ -10,6 +10,7 @@ namespace SolbeVia.IotaReader.Common
   /// <summary>
   /// Talks to the book server: every call is a POST of a JSON object to address + action, with the
   /// checksum of the body and the salt in the query, and the answer is JSON or raw bytes.
+  /// No await comes back to the caller's synchronization context: the views block on these tasks.
   /// </summary>
   public class BackendProxy : IBackendProxy
   {
@@ -39,7 +40,7 @@ namespace SolbeVia.IotaReader.Common
 
     private async Task<T> PostAsync<T>(string action, SessionToken session)
     {
-      var data = await PostAsync(action, session);
+      var data = await PostAsync(action, session).ConfigureAwait(false);
       return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(data));
     }
 
@@ -51,7 +52,7 @@ namespace SolbeVia.IotaReader.Common
     {
       try
       {
-        var data = await PostAsync("login", null, new JObject { { "username", username }, { "password", password } });
+        var data = await PostAsync("login", null, new JObject { { "username", username }, { "password", password } }).ConfigureAwait(false);
         var reply = JObject.Parse(Encoding.UTF8.GetString(data));
         StaticSession.UserId = (string)reply["userId"];
         StaticSession.Username = username;
@@ -65,22 +66,22 @@ namespace SolbeVia.IotaReader.Common
 
     public async Task<IEnumerable<ProductType>> GetProductTypesAsync(SessionToken session)
     {
-      return await PostAsync<List<ProductType>>("producttypes", session);
+      return await PostAsync<List<ProductType>>("producttypes", session).ConfigureAwait(false);
     }
 
     public async Task<IEnumerable<Folder>> GetFoldersAsync(SessionToken session)
     {
-      return await PostAsync<List<Folder>>("folders", session);
+      return await PostAsync<List<Folder>>("folders", session).ConfigureAwait(false);
     }
 
     public async Task<IEnumerable<LibraryItem>> GetLibrariesAsync(SessionToken session)
     {
-      return await PostAsync<List<LibraryItem>>("library", session);
+      return await PostAsync<List<LibraryItem>>("library", session).ConfigureAwait(false);
     }
 
     public async Task GetCoverImageAsync(LibraryItem item, string publisher = null)
     {
-      item.CoverImage = await PostAsync("cover", null, new JObject { { "id", item.Id }, { "publisher", publisher } });
+      item.CoverImage = await PostAsync("cover", null, new JObject { { "id", item.Id }, { "publisher", publisher } }).ConfigureAwait(false);
     }
 
     public Task<byte[]> DownloadProductAsync(LibraryItem item, SessionToken session)
@@ -97,7 +98,7 @@ namespace SolbeVia.IotaReader.Common
     {
       try
       {
-        await PostAsync("logout", session);
+        await PostAsync("logout", session).ConfigureAwait(false);
         return true;
       }
       catch (WebException)
@@ -113,7 +114,7 @@ namespace SolbeVia.IotaReader.Common
     {
       try
       {
-        return Encoding.UTF8.GetString(await PostAsync("version", session));
+        return Encoding.UTF8.GetString(await PostAsync("version", session).ConfigureAwait(false));
       }
       catch (WebException)
       {
@@ -123,7 +124,7 @@ namespace SolbeVia.IotaReader.Common
 
     public async Task<IEnumerable<ProcessName>> GetBlacklistedProcessesAsync()
     {
-      return await PostAsync<List<ProcessName>>("processes", null);
+      return await PostAsync<List<ProcessName>>("processes", null).ConfigureAwait(false);
     }
   }
 }

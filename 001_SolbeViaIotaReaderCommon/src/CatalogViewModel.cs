@@ -337,8 +337,8 @@ namespace SolbeVia.IotaReader.Common
         var products = await _backendProxy.GetLibrariesAsync(_sessionManager.Session);
         foreach (LibraryItem p in products)
         {
-          // Local reading state (downloaded flag, progress, last chapter) survives the sync; the
-          // server copy would otherwise overwrite it.
+          // Local reading state (downloaded flag, progress, last chapter and page, open date)
+          // survives the sync; the server copy would otherwise overwrite it.
           LibraryItem p1 = existingProducts.FirstOrDefault(ep => ep.Id == p.Id);
 
           if (p1 != null)
@@ -347,6 +347,8 @@ namespace SolbeVia.IotaReader.Common
             p.CurrentProgress = p1.CurrentProgress;
             p.LastChapterId = p1.LastChapterId;
             p.ReadProgress = p1.ReadProgress;
+            p.LastPageNumber = p1.LastPageNumber;
+            p.OpenDate = p1.OpenDate;
           }
 
           await _backendProxy.GetCoverImageAsync(p, p.Publisher);

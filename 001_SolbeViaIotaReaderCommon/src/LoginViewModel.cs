@@ -86,7 +86,7 @@ namespace SolbeVia.IotaReader.Common
             _kernel = kernel;
             _dispatcher = dispatcher;
 
-            LoginCommand = new RelayCommand(Login);
+            LoginCommand = new RelayCommand(Login, () => !string.IsNullOrWhiteSpace(Username) && !string.IsNullOrWhiteSpace(Password));
 
             _messenger.Register<GenericMessage<LanguageChanged>>(this, LanguageChanged);
 

@@ -8,14 +8,19 @@ namespace SolbeVia.IotaReader.Common
   {
     /// <summary>
     /// Throws WebException when the server can't be reached or answers with an error status.
+    /// It runs on the thread pool: the client's own asynchronous calls finish through the caller's
+    /// synchronization context, which a caller that blocks on the task holds up for ever.
     /// </summary>
-    public async Task<byte[]> PostAsync(string url, string body)
+    public Task<byte[]> PostAsync(string url, string body)
     {
-      using (var client = new System.Net.WebClient())
+      return Task.Run(() =>
       {
-        client.Headers[HttpRequestHeader.ContentType] = "application/json";
-        return await client.UploadDataTaskAsync(url, Encoding.UTF8.GetBytes(body));
-      }
+        using (var client = new System.Net.WebClient())
+        {
+          client.Headers[HttpRequestHeader.ContentType] = "application/json";
+          return client.UploadData(url, Encoding.UTF8.GetBytes(body));
+        }
+      });
     }
   }
 }

@@ -65,6 +65,21 @@ namespace SolbeVia.IotaReader.Tests
         }
 
         [Fact]
+        public void LoginAsksForANameAndAPassword()
+        {
+            var viewModel = CreateLoginViewModel(_server.Port);
+
+            viewModel.Username = " ";
+            viewModel.Password = "secret";
+            Assert.False(viewModel.LoginCommand.CanExecute(null));
+            viewModel.Username = "ann";
+            viewModel.Password = "";
+            Assert.False(viewModel.LoginCommand.CanExecute(null));
+            viewModel.Password = "secret";
+            Assert.True(viewModel.LoginCommand.CanExecute(null));
+        }
+
+        [Fact]
         public async Task LoginWithAWrongPasswordFails()
         {
             var notification = await LogIn(CreateLoginViewModel(_server.Port), "ann", "wrong");

@@ -84,10 +84,15 @@ namespace SolbeVia.IotaReader.Tests
         }
 
         [Fact]
-        public async Task AnEmptyLibrarySyncsByItselfAndShowsTheBooksNewestFirst()
+        public async Task AnEmptyLibraryShowsTheServersFoldersThenSyncsByItselfAndShowsTheBooksNewestFirst()
         {
-            var catalog = CreateCatalog();
+            // As the window opens it: the view model made and its folders read on the window's thread.
+            var window = new UiThread();
+            var catalog = await window.Run(CreateCatalog);
+            var folders = window.Run(() => catalog.GetFolders.Select(f => f.Name).ToList());
 
+            Assert.Same(folders, await Task.WhenAny(folders, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Equal(new[] { "Novels", "Essays and Letters", "Magazines" }, await folders);
             await Fixtures.Until(() => catalog.LibraryItems.Count == 4);
             Assert.Equal(new[] { "A Field Guide to Small Rivers", "The Salt Road Home", "Letters from the Quiet Coast", "The Clockmaker of Ostend" },
                 Titles(catalog));
@@ -97,7 +102,8 @@ namespace SolbeVia.IotaReader.Tests
         [Fact]
         public async Task SyncStoresTheServersLibraryKeepsReadingStateAndDropsWhatTheServerNoLongerLists()
         {
-            await _repository.SaveAsync(new LibraryItem { Id = 1, Title = "Old title", ReadProgress = 40, LastChapterId = 9, Type = Book, CoverImage = Cover });
+            var opened = new DateTime(2026, 12, 1, 20, 15, 0);
+            await _repository.SaveAsync(new LibraryItem { Id = 1, Title = "Old title", ReadProgress = 40, LastChapterId = 9, LastPageNumber = 5, OpenDate = opened, Type = Book, CoverImage = Cover });
 
             var catalog = await SyncedCatalog();
 
@@ -107,6 +113,8 @@ namespace SolbeVia.IotaReader.Tests
             Assert.Equal("The Salt Road Home", first.Title);
             Assert.Equal(40, first.ReadProgress);
             Assert.Equal(9, first.LastChapterId);
+            Assert.Equal(5, first.LastPageNumber);
+            Assert.Equal(opened, first.OpenDate);
             Assert.All(stored, i => Assert.NotNull(i.CoverImage));
             Assert.Equal(3, (await _repository.GetFoldersAsync()).Count());
             Assert.Equal(new[] { "ყველა", "Novels", "Essays and Letters" }, CatalogViewModel.Folders.Select(f => f.Name));

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using SolbeVia.IotaReader.Common;
 using SolbeVia.IotaReader.Desktop;
@@ -98,6 +100,52 @@ namespace SolbeVia.IotaReader.Tests
         public string DeviceModel()
         {
             return "Desktop";
+        }
+    }
+
+    /// <summary>
+    /// A window's thread: one thread that runs, one at a time, what is posted to its
+    /// SynchronizationContext, so whatever blocks it holds up every continuation meant for it.
+    /// </summary>
+    internal sealed class UiThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
+
+        public UiThread()
+        {
+            new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var action in _queue.GetConsumingEnumerable())
+                    action();
+            }) { IsBackground = true }.Start();
+        }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            _queue.Add(() => d(state));
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            Run(() => { d(state); return true; }).Wait();
+        }
+
+        public Task<T> Run<T>(Func<T> function)
+        {
+            var result = new TaskCompletionSource<T>();
+            Post(state =>
+            {
+                try
+                {
+                    result.SetResult(function());
+                }
+                catch (Exception ex)
+                {
+                    result.SetException(ex);
+                }
+            }, null);
+            return result.Task;
         }
     }
 }

@@ -431,6 +431,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
                 if (api.SelectedLanguage != null)
                 {
                     this.ViewModel.SelectedLanguage = api.SelectedLanguage;
+                    ViewModel.PreviousLanguage = api.SelectedLanguage;
                     comboBox.SelectedIndex = ViewModel.SelectedLanguage.Number;
                 }
                 else
