@@ -315,7 +315,7 @@ namespace SolbeVia.IotaReader.Common
 
         document.LoadHtml(cleanContent);
         var textNodesNew = new List<HtmlNode>();
-        HtmlNodeCollection textNodes = document.DocumentNode.SelectNodes("//*[not(self::script or self::style)]/text()[not(normalize-space(.)='')]") ?? new HtmlNodeCollection(null);
+        HtmlNodeCollection textNodes = document.DocumentNode.SelectNodes("//body/descendant-or-self::*[not(self::script or self::style)]/text()[not(normalize-space(.)='')]") ?? new HtmlNodeCollection(null);
 
         var sb = new StringBuilder();
         for (int i = 0; i < textNodes.Count; i++)
@@ -365,7 +365,7 @@ namespace SolbeVia.IotaReader.Common
                     sb2.Insert(sxIndex,
                                string.Format("<span class='SearchResult SearchResult{0}'>{1}</span>",
                                              ++resultIndex,
-                                             text));
+                                             sx.Substring(sxIndex, text.Length)));
                     sx = sb2.ToString();
 
                     if (!text.Contains(" "))
@@ -437,12 +437,13 @@ namespace SolbeVia.IotaReader.Common
                         continue;
                       }
 
+                      var found = sx.Substring(sxIndex, word.Length);
                       var sb2 = new StringBuilder();
                       sb2.Append(sx);
                       sb2.Remove(sxIndex, word.Length);
                       sb2.Insert(sxIndex, first ?
-                        string.Format("<span class='SearchResult SearchResult{0}'>{1}</span>", ++resultIndex, word) :
-                        string.Format("<span class='SearchResult SearchResult{0}'>{1}</span>", resultIndex, word));
+                        string.Format("<span class='SearchResult SearchResult{0}'>{1}</span>", ++resultIndex, found) :
+                        string.Format("<span class='SearchResult SearchResult{0}'>{1}</span>", resultIndex, found));
                       first = false;
                       int len = sx.Length;
                       sx = sb2.ToString();
@@ -469,8 +470,8 @@ namespace SolbeVia.IotaReader.Common
           pos = textNode.IndexOf(text, startPos, StringComparison.OrdinalIgnoreCase);
         }
         chapter.Content = document.DocumentNode.OuterHtml;
-        IsSearchInProgress = false;
       }
+      IsSearchInProgress = false;
     }
 
     private void Signout(GenericMessage<Signout> message)

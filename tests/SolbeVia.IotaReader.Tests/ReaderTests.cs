@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
@@ -122,12 +123,21 @@ namespace SolbeVia.IotaReader.Tests
             await Task.Delay(500);
             Assert.Empty(_reader.SearchResults);
 
-            _reader.SearchCommand.Execute("the grey harbour wall");
-            await Fixtures.Until(() => _reader.SearchResults.Count == 2 && !_reader.IsSearchInProgress);
-            Assert.Equal(new[] { "chapter1.html", "chapter3.html" }, _reader.SearchResults.Select(r => r.Chapter.Source));
-            Assert.Contains("SearchResult " + _reader.SearchResults[0].MagicClass, ChapterOf("chapter1.html").Content);
+            // The result count each time the search reports that it has ended.
+            var ends = new List<int>();
+            _reader.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "IsSearchInProgress" && !_reader.IsSearchInProgress)
+                    ends.Add(_reader.SearchResults.Count);
+            };
+            // Also in chapter one's title, which the page does not show, and in its heading as "Harbour".
+            _reader.SearchCommand.Execute("harbour");
+            await Fixtures.Until(() => ends.Any());
+            Assert.Equal(new[] { 4 }, ends);
+            Assert.Equal(new[] { "chapter1.html", "chapter1.html", "chapter3.html", "notes.html" }, _reader.SearchResults.Select(r => r.Chapter.Source));
+            Assert.Contains("<h1>Chapter One: The <span class='SearchResult SearchResult1'>Harbour</span> at Dawn</h1>", ChapterOf("chapter1.html").Content);
 
-            _reader.CurrentSearchResult = _reader.SearchResults[1];
+            _reader.CurrentSearchResult = _reader.SearchResults[2];
             await Fixtures.Until(() => _reader.ChapterContent.Contains("SearchResult"));
             Assert.Same(ChapterOf("chapter3.html"), _reader.CurrentChapter);
 
@@ -141,11 +151,11 @@ namespace SolbeVia.IotaReader.Tests
         {
             await Open();
 
-            _reader.SearchCommand.Execute("grandfather. 1");
+            _reader.SearchCommand.Execute("Grandfather. 1");
 
             await Fixtures.Until(() => _reader.SearchResults.Count == 1 && !_reader.IsSearchInProgress);
             Assert.Equal("chapter3.html", _reader.SearchResults[0].Chapter.Source);
-            Assert.Contains("<a href=\"notes.html#n1\" class=\"noteref\"><span class='SearchResult SearchResult1'>1</span></a>", ChapterOf("chapter3.html").Content);
+            Assert.Contains("<span class='SearchResult SearchResult1'>grandfather.</span><a href=\"notes.html#n1\" class=\"noteref\"><span class='SearchResult SearchResult1'>1</span></a>", ChapterOf("chapter3.html").Content);
         }
 
         [Fact]
