@@ -309,11 +309,11 @@ namespace SolbeVia.IotaReader.Common
         foreach (Folder t in folders)
           await _repository.SaveAsync(t);
 
-        // Folders are reread from the repository rather than taken from the server reply, so the
-        // list shows what was actually stored.
-        folders = await _repository.GetFoldersAsync();
+        // The list shows the stored copies of the folders in the server reply, so it shows what
+        // was actually stored.
+        var storedFolders = await _repository.GetFoldersAsync();
         string typeName = this.SortType == SortType.Periodics ? TYPE_PERIODIC : TYPE_BOOK;
-        foreach (Folder t in folders.Where(f => f.Type.Name == typeName))
+        foreach (Folder t in storedFolders.Where(f => f.Type.Name == typeName && folders.Any(s => s.Id == f.Id)))
         {
           this._dispatcher.Invoke((Action)(() => CatalogViewModel.Folders.Add(t)));
         }
@@ -399,6 +399,10 @@ namespace SolbeVia.IotaReader.Common
         item.Chapters.Clear();
         _dispatcher.Invoke((Action)(() => IsBusy = false));
       }
+      catch (Exception)
+      {
+        _repository.Rollback();
+      }
       finally
       {
         _dispatcher.Invoke((Action)(() => IsBusy = false));
@@ -471,13 +475,15 @@ namespace SolbeVia.IotaReader.Common
             // the catch below then rolls back, marks the item as not downloaded and replaces the
             // session.
             var chaptersItem = archive.Entries.Single(z => z.Name == CATALOG_FILE_NAME);
-            IEnumerable<Chapter> chapters = this._contentReader.Parse(chaptersItem.Open());
+            IEnumerable<Chapter> chapters;
+            using (var tocStream = chaptersItem.Open())
+              chapters = this._contentReader.Parse(tocStream);
             // The key entry is read whole into a buffer sized from its uncompressed length; the
-            // cast to int limits it to 2 GB, and a single Read call may return fewer bytes than
-            // requested.
+            // cast to int limits it to 2 GB.
             var keyItem = archive.Entries.Single(z => z.Name == EPUB_KEY_FILE);
             var keyData = new byte[keyItem.Length];
-            keyItem.Open().Read(keyData, 0, (int)keyItem.Length);
+            using (var keyStream = keyItem.Open())
+              keyStream.CopyTo(new MemoryStream(keyData));
 
 
 
@@ -519,9 +525,13 @@ namespace SolbeVia.IotaReader.Common
           _dispatcher.Invoke((Action)(() => item.IsDownloading = false));
           // Removing the item raises CollectionChanged, which copies the downloaded state onto the
           // matching entry in the visible list; the lock guards against FillCollection reading the
-          // set concurrently.
-          lock (_downloadingEpubs)
-            _downloadingEpubs.Remove(item);
+          // set concurrently. The removal runs on the UI thread, so this thread never holds the
+          // lock while it waits for that thread, which may be waiting for the lock in FillCollection.
+          _dispatcher.Invoke((Action)(() =>
+          {
+            lock (_downloadingEpubs)
+              _downloadingEpubs.Remove(item);
+          }));
         }
       });
     }
@@ -592,11 +602,11 @@ namespace SolbeVia.IotaReader.Common
                     .OrderByDescending(p => p.OpenDate > p.Buyout ? p.OpenDate : p.Buyout);
             FillCollection(books);
             // An empty book list with the "all" folder selected starts the one-time background
-            // sync; a Task can be started only once, so a later Start on a finished task throws.
+            // sync; a Task can be started only once, so it is started only while still created.
             if (LibraryItems.Any(i => i != null))
               return;
             if (SelectedFolder != null && SelectedFolder.Id != 0 ||
-                this._syncTask.Status == TaskStatus.Running)
+                this._syncTask.Status != TaskStatus.Created)
               break;
             this._syncTask.Start();
             break;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace SolbeVia.IotaReader.Common
@@ -103,9 +104,10 @@ namespace SolbeVia.IotaReader.Common
 
             Username = _config.Username;
 
-            // The key is the UTF-8 bytes of DeviceId followed by DeviceModel. It must be built
-            // exactly as in Login, or the stored password cannot be decrypted on this device.
-            var password = _crypto.Decrypt(_config.Password, Encoding.UTF8.GetBytes(_deviceInfo.DeviceId() + _deviceInfo.DeviceModel()));
+            // The password is kept with the Windows user's data protection; the UTF-8 bytes of
+            // DeviceId followed by DeviceModel are its entropy. They must be built exactly as in
+            // Login, or the stored password cannot be read back on this device.
+            var password = ProtectedData.Unprotect(_config.Password, Encoding.UTF8.GetBytes(_deviceInfo.DeviceId() + _deviceInfo.DeviceModel()), DataProtectionScope.CurrentUser);
             Password = Encoding.UTF8.GetString(password, 0, password.Length);
 
             RememberMe = true;
@@ -222,9 +224,9 @@ namespace SolbeVia.IotaReader.Common
                 if (RememberMe)
                 {
                     _config.Username = Username;
-                    // This key derivation must stay identical to the one in the constructor so the
+                    // This entropy must stay identical to the one in the constructor so the
                     // saved password can be read back at the next start.
-                    _config.Password = _crypto.Encrypt(Encoding.UTF8.GetBytes(Password), Encoding.UTF8.GetBytes(_deviceInfo.DeviceId() + _deviceInfo.DeviceModel()));
+                    _config.Password = ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), Encoding.UTF8.GetBytes(_deviceInfo.DeviceId() + _deviceInfo.DeviceModel()), DataProtectionScope.CurrentUser);
                     _config.SelectedLanguage = SelectedLanguage;
                 }
                 else
@@ -241,6 +243,7 @@ namespace SolbeVia.IotaReader.Common
             }
             catch (Exception)
             {
+                _messenger.Send(new GenericMessage<LoginNotification>(new LoginNotification(Username, false)));
             }
             finally
             {

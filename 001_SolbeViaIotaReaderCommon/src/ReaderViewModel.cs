@@ -374,7 +374,7 @@ namespace SolbeVia.IotaReader.Common
                       var headIndex = 0;
                       headIndex = Array.FindIndex(split, t => t.IndexOf(text, StringComparison.InvariantCultureIgnoreCase) >= 0);
                       var sb3 = new StringBuilder();
-                      for (int j = headIndex - 1; j > 0 && j >= headIndex - 3; j--)
+                      for (int j = Math.Max(0, headIndex - 3); j < headIndex; j++)
                       {
                         sb3.Append(split[j]).Append(" ");
                       }
@@ -597,9 +597,9 @@ namespace SolbeVia.IotaReader.Common
         var fileParts = filePath.Split('/');
         var fileName = fileParts[fileParts.Length - 1];
         var file = zip.Entries.Single(f => f.Name == fileName);
-        var fileStream = file.Open();
         var buf = new byte[file.Length];
-        fileStream.Read(buf, 0, (Int32)file.Length);
+        using (var fileStream = file.Open())
+          fileStream.CopyTo(new MemoryStream(buf));
         var base64String = Convert.ToBase64String(buf);
         html = html.Replace(filePath, string.Format("data:image/jpg;base64,{0}", base64String));
         searchStart = fileEnd;
@@ -618,19 +618,18 @@ namespace SolbeVia.IotaReader.Common
         var fileParts = filePath.Split('/');
         var fileName = fileParts[fileParts.Length - 1];
         var file = zip.Entries.SingleOrDefault(f => f.Name == fileName);
+        searchStart = fileEnd;
         try
         {
-          var fileStream = file.Open();
           var buf = new byte[file.Length];
-          fileStream.Read(buf, 0, (Int32) file.Length);
+          using (var fileStream = file.Open())
+            fileStream.CopyTo(new MemoryStream(buf));
           var base64String = Convert.ToBase64String(buf);
           html = html.Replace(filePath, string.Format("data:image/jpg;base64,{0}", base64String));
-          searchStart = fileEnd;
         }
         catch (Exception ex)
         {
           System.Console.WriteLine(ex);
-          return html;
         }
       }
       return ConvertImagesToBase64SingleQuotes(html, zip);
@@ -646,11 +645,13 @@ namespace SolbeVia.IotaReader.Common
         var file = zip.Entries.FirstOrDefault(z => z.Name == chapter.Source);
         var keyFile = zip.Entries.Single(z => z.Name == EPUB_KEY_FILE);
         var keyContent = new byte[keyFile.Length];
-        keyFile.Open().Read(keyContent, 0, (Int32)keyFile.Length);
+        using (var keyStream = keyFile.Open())
+          keyStream.CopyTo(new MemoryStream(keyContent));
         
         var epubKey = _cryptoProvider.DecryptEpubKey(keyContent, _privateKey);
         var fileContent = new byte[file.Length];
-        file.Open().Read(fileContent, 0, fileContent.Length);
+        using (var fileStream = file.Open())
+          fileStream.CopyTo(new MemoryStream(fileContent));
 
         if (chapter.Source.ToLower().Contains("cover"))
         {
@@ -685,7 +686,8 @@ namespace SolbeVia.IotaReader.Common
       var styleFile = zip.Entries.Single(z => z.Name == CSS_FILE_NAME);
 
       var fileContent = new byte[styleFile.Length];
-      styleFile.Open().Read(fileContent, 0, fileContent.Length);
+      using (var styleStream = styleFile.Open())
+        styleStream.CopyTo(new MemoryStream(fileContent));
       styleContent = Encoding.UTF8.GetString(fileContent, 0, fileContent.Length);
 
       string template = Resources.ReaderContentTemplate;
@@ -737,7 +739,8 @@ namespace SolbeVia.IotaReader.Common
       var styleFile = zip.Entries.Single(z => z.Name == CSS_FILE_NAME);
 
       var fileContent = new byte[styleFile.Length];
-      styleFile.Open().Read(fileContent, 0, fileContent.Length);
+      using (var styleStream = styleFile.Open())
+        styleStream.CopyTo(new MemoryStream(fileContent));
       styleContent = Encoding.UTF8.GetString(fileContent, 0, fileContent.Length);
 
       string template = Resources.ReaderContentTemplate2;

@@ -88,6 +88,31 @@ namespace SolbeVia.IotaReader.Tests
         }
 
         [Fact]
+        public async Task LoginAgainstAWebServerThatIsNotTheBookServerFails()
+        {
+            var port = Fixtures.FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:" + port + "/");
+            listener.Start();
+            var answer = listener.GetContextAsync().ContinueWith(request =>
+            {
+                var page = System.Text.Encoding.UTF8.GetBytes("<html><body>It works!</body></html>");
+                request.Result.Response.OutputStream.Write(page, 0, page.Length);
+                request.Result.Response.Close();
+            });
+            try
+            {
+                var notification = await LogIn(CreateLoginViewModel(port), "ann", "secret");
+
+                Assert.False(notification.Success);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public async Task LoginWithoutTheServerSucceedsWithTheUserIdOfTheLastLogin()
         {
             await LogIn(CreateLoginViewModel(_server.Port), "ann", "secret");
