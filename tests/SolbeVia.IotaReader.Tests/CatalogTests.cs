@@ -19,8 +19,7 @@ namespace SolbeVia.IotaReader.Tests
         private readonly SQLiteRepository _repository = Fixtures.CreateRepository();
         private readonly BackendSessionManager _session;
 
-        // Items saved without a cover start a cover read of their own, which would overlap a sync's
-        // transaction on the repository's shared connection.
+        // Items stored by the tests carry a cover, as synced items do.
         private static readonly byte[] Cover = { 1 };
         private static readonly ProductType Book = new ProductType { Id = 1, Name = "Book" };
 
@@ -33,9 +32,9 @@ namespace SolbeVia.IotaReader.Tests
             _repository.SaveAsync(Book).Wait();
         }
 
-        private CatalogViewModel CreateCatalog()
+        private CatalogViewModel CreateCatalog(IRepository repository = null)
         {
-            return new CatalogViewModel(_repository, _server.CreateProxy(), _session, new TableOfContentReader(),
+            return new CatalogViewModel(repository ?? _repository, _server.CreateProxy(), _session, new TableOfContentReader(),
                 new CryptoProvider(_session), new ThreadDispatcher(), _messenger);
         }
 
@@ -50,14 +49,22 @@ namespace SolbeVia.IotaReader.Tests
         }
 
         /// <summary>
+        /// A new catalogue once its constructor's filter and folder list are done.
+        /// </summary>
+        private static async Task<CatalogViewModel> Settled(CatalogViewModel catalog)
+        {
+            await Fixtures.Until(() => !catalog.IsBusy);
+            await Task.Delay(300); // the folder list the constructor starts
+            return catalog;
+        }
+
+        /// <summary>
         /// A synced catalogue once the sync's own refilter has shown the four books.
         /// </summary>
         private async Task<CatalogViewModel> SyncedCatalog()
         {
             await _repository.SaveAsync(new LibraryItem { Id = 99, Title = "Withdrawn", Type = Book, CoverImage = Cover });
-            var catalog = CreateCatalog();
-            await Fixtures.Until(() => !catalog.IsBusy);
-            await Task.Delay(300); // the folder list the constructor starts
+            var catalog = await Settled(CreateCatalog());
             Assert.True(await Sync(catalog));
             await Fixtures.Until(() => !catalog.IsBusy && catalog.LibraryItems.Count == 4);
             return catalog;
@@ -88,7 +95,7 @@ namespace SolbeVia.IotaReader.Tests
         {
             // As the window opens it: the view model made and its folders read on the window's thread.
             var window = new UiThread();
-            var catalog = await window.Run(CreateCatalog);
+            var catalog = await window.Run(() => CreateCatalog());
             var folders = window.Run(() => catalog.GetFolders.Select(f => f.Name).ToList());
 
             Assert.Same(folders, await Task.WhenAny(folders, Task.Delay(TimeSpan.FromSeconds(10))));
@@ -104,6 +111,7 @@ namespace SolbeVia.IotaReader.Tests
         {
             var opened = new DateTime(2026, 12, 1, 20, 15, 0);
             await _repository.SaveAsync(new LibraryItem { Id = 1, Title = "Old title", ReadProgress = 40, LastChapterId = 9, LastPageNumber = 5, OpenDate = opened, Type = Book, CoverImage = Cover });
+            await _repository.SaveAsync(new Folder { Id = 9, Name = "Withdrawn shelf", Type = Book });
 
             var catalog = await SyncedCatalog();
 
@@ -130,6 +138,25 @@ namespace SolbeVia.IotaReader.Tests
             Assert.False(await Sync(catalog));
 
             Assert.Contains(98, (await _repository.GetProductsAsync(false)).Select(i => i.Id));
+        }
+
+        [Fact]
+        public async Task AfterAFailedFirstSyncTheBooksCanBeShownAgain()
+        {
+            _session.Session = new SessionToken { Token = "expired", Username = "ann" };
+            var done = new TaskCompletionSource<bool>();
+            _messenger.Register<GenericMessage<ConnectionProblem>>(this, m => done.TrySetResult(m.Content.Success));
+
+            // On the window's thread, where an exception of the filter would end the program.
+            var window = new UiThread();
+            var catalog = await window.Run(() => CreateCatalog());
+            await Fixtures.Until(() => done.Task.IsCompleted && !catalog.IsBusy);
+            Assert.False(done.Task.Result);
+
+            await window.Run(() => { catalog.FilterCommand.Execute(SortType.Books); return true; });
+            await Fixtures.Until(() => !catalog.IsBusy);
+            await window.Run(() => catalog.LibraryItems.Count);
+            Assert.Empty(catalog.LibraryItems);
         }
 
         [Fact]
@@ -214,6 +241,28 @@ namespace SolbeVia.IotaReader.Tests
         }
 
         [Fact]
+        public async Task ADeleteThatCannotWriteLeavesTheBookAndALaterDeleteRemovesIt()
+        {
+            var item = await Download(await SyncedCatalog(), "The Salt Road Home");
+            // On the window's thread, where an exception of the delete would end the program.
+            var window = new UiThread();
+            SQLiteRepository lockedOut;
+            CatalogViewModel catalog;
+            using (Fixtures.Lock(_repository, out lockedOut))
+            {
+                catalog = await Settled(await window.Run(() => CreateCatalog(lockedOut)));
+
+                await window.Run(() => { catalog.DeleteCommand.Execute(item); return true; });
+
+                await Fixtures.Until(() => !catalog.IsBusy);
+                Assert.NotNull(await _repository.GetEpubFileAsync(item.Id));
+            }
+
+            await window.Run(() => { catalog.DeleteCommand.Execute(item); return true; });
+            await Fixtures.Until(() => _repository.GetEpubFileAsync(item.Id).Result == null);
+        }
+
+        [Fact]
         public async Task OpeningABookLoadsItsChaptersAndAnnouncesIt()
         {
             var catalog = await SyncedCatalog();
@@ -225,6 +274,31 @@ namespace SolbeVia.IotaReader.Tests
 
             Assert.Same(item, announced);
             Assert.Equal(4, item.Chapters.Count);
+        }
+
+        [Fact]
+        public async Task TheReadThroughRepositoryGivesTheServersItemsWithTheirCoversWhileTheStoreHasNone()
+        {
+            var repository = new HybridRepository(_repository, _server.CreateProxy(), _session, false);
+
+            var items = (await repository.GetProductsAsync(true)).ToList();
+
+            Assert.Equal(6, items.Count);
+            Assert.All(items, i => Assert.NotNull(i.CoverImage));
+        }
+
+        [Fact]
+        public void AFolderOrAChaptersPageCountIsFoundOnlyByItsOwnId()
+        {
+            FolderList.ClearList();
+            FolderList.Record(new Folder { Id = 1, Name = "Novels" });
+            PagesList.ClearList();
+            PagesList.Record(new Pages { Id = 10, Count = 4 });
+
+            Assert.Equal("Novels", FolderList.GetFolder(1).Name);
+            Assert.Null(FolderList.GetFolder(2));
+            Assert.Equal(4, PagesList.GetPage(10).Count);
+            Assert.Null(PagesList.GetPage(11));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Data.SQLite;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -31,6 +32,23 @@ namespace SolbeVia.IotaReader.Tests
             var file = Path.Combine(Path.GetTempPath(), "iota-" + Guid.NewGuid().ToString("N") + ".db");
             File.WriteAllBytes(file, Resources.EmptyDbFile);
             return new SQLiteRepository("Data Source=" + file, new ThreadDispatcher());
+        }
+
+        /// <summary>
+        /// The same file as another program holds it while it writes: the repository's own writes
+        /// wait a second for it, then fail. Disposing the connection lets the file go.
+        /// </summary>
+        public static SQLiteConnection Lock(SQLiteRepository repository, out SQLiteRepository lockedOut)
+        {
+            lockedOut = new SQLiteRepository(repository.Database + ";Default Timeout=1", new ThreadDispatcher());
+            var connection = new SQLiteConnection(repository.Database);
+            connection.Open();
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "BEGIN IMMEDIATE";
+                command.ExecuteNonQuery();
+            }
+            return connection;
         }
 
         public static int FreePort()

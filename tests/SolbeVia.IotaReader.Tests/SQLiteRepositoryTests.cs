@@ -1,6 +1,8 @@
+using System.Data.SQLite;
 using System.Linq;
 using System.Threading.Tasks;
 using SolbeVia.IotaReader.Common;
+using SolbeVia.IotaReader.Desktop;
 using Xunit;
 
 namespace SolbeVia.IotaReader.Tests
@@ -33,6 +35,31 @@ namespace SolbeVia.IotaReader.Tests
             Assert.Equal("Deep", Assert.Single(readSection.Chapters).Title);
             Assert.Empty(chapters[1].Chapters);
             Assert.Equal("Stone Garden", (await repository.GetAsync<LibraryItem>(42)).Title);
+        }
+
+        [Fact]
+        public async Task AnItemReadWithoutItsCoverIsSavedWithTheStoredCover()
+        {
+            var repository = Fixtures.CreateRepository();
+            await repository.SaveAsync(new LibraryItem { Id = 5, Title = "Tide Tables", CoverImage = new byte[] { 1, 2, 3 } });
+            var item = await repository.GetAsync<LibraryItem>(5);
+
+            item.Title = "Tide Tables, revised";
+            await repository.SaveAsync(item);
+
+            var stored = Assert.Single(await repository.GetProductsAsync(true));
+            Assert.Equal("Tide Tables, revised", stored.Title);
+            Assert.Equal(new byte[] { 1, 2, 3 }, stored.CoverImage);
+        }
+
+        [Fact]
+        public async Task SavingAnItemIntoADatabaseThatAnotherProgramHoldsFails()
+        {
+            SQLiteRepository lockedOut;
+            using (Fixtures.Lock(Fixtures.CreateRepository(), out lockedOut))
+            {
+                await Assert.ThrowsAnyAsync<SQLiteException>(() => lockedOut.SaveAsync(new LibraryItem { Id = 5, Title = "Tide Tables", CoverImage = new byte[] { 1 } }));
+            }
         }
     }
 }

@@ -45,6 +45,7 @@ namespace SolbeVia.IotaReader.Common
 
         public static Folder GetFolder(int id)
         {
+            thisFolder = null;
             foreach (var folder in _list)
             {
                 if (folder.Id == id)

@@ -35,6 +35,7 @@ namespace SolbeVia.IotaReader.Common
        public static List<Pages> GetPages() { return _list; }
        public static Pages GetPage(int id)
        {
+           thisPage = null;
 
            foreach (var chap in _list)
            {

@@ -147,12 +147,13 @@ namespace SolbeVia.IotaReader.Desktop
             try
             {
                 // Every assembly in the application folder is scanned for exports. If composition
-                // fails, startup continues with nothing imported.
+                // fails, the cause is shown and startup continues with nothing imported.
                 var container = new CompositionContainer(new DirectoryCatalog(AppDomain.CurrentDomain.BaseDirectory));
                 container.ComposeParts(BaseModel.Instance.ImportCatalog);
             }
             catch (Exception ex)
             {
+                System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
 

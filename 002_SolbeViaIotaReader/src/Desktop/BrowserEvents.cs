@@ -90,7 +90,6 @@ namespace SolbeVia.IotaReader.Desktop
         }
         public void InvokePagesCount(int count)
         {
-            MessageBox.Show("here");
             if (OnPagesCount != null) OnPagesCount(count);
         }
         public void InvokePageLoaded()

@@ -16,7 +16,9 @@ namespace SolbeVia.IotaReader.Desktop
             // Takes the first processor's ProcessorID. An empty result stays uncached and is
             // queried again next time.
             if (string.IsNullOrWhiteSpace(_deviceId))
-                _deviceId = (from ManagementObject mo in new ManagementObjectSearcher("Select * From Win32_processor").Get() select mo["ProcessorID"].ToString()).FirstOrDefault();
+                using (var searcher = new ManagementObjectSearcher("Select * From Win32_processor"))
+                using (var processors = searcher.Get())
+                    _deviceId = (from ManagementObject mo in processors select mo["ProcessorID"].ToString()).FirstOrDefault();
 
             return _deviceId;
         }

@@ -168,18 +168,11 @@ namespace SolbeVia.IotaReader.Desktop
             if (includeCoverImages)
             {
                 // Shuffles the order in which cover downloads start. The single Random instance is
-                // only read inside OrderBy, which runs on one thread before Parallel.ForEach hands
-                // items out.
+                // only read inside OrderBy, which runs on one thread before the downloads start.
                 var random = new System.Random();
-                // Fire-and-forget: ProductSync is async void, so each Parallel.ForEach body
-                // returns at its first await. The awaited Task.Run can finish before the cover
-                // downloads do, and their exceptions are not seen here. The products may then be
-                // saved below without their covers.
-                await Task.Run(() => Parallel.ForEach(products.OrderBy(x => random.Next()), (product) =>
-                {
-                    ProductSync(product);
-                }
-                ));
+                // All cover downloads are awaited, so the products are saved below with their
+                // covers, and a failed download faults this call.
+                await Task.WhenAll(products.OrderBy(x => random.Next()).Select(ProductSync));
             }
             if (_storeRemoteEntities)
             {
@@ -191,7 +184,7 @@ namespace SolbeVia.IotaReader.Desktop
             return products;
         }
 
-        private async void ProductSync(LibraryItem product)
+        private async Task ProductSync(LibraryItem product)
         {
             await _backendProxy.GetCoverImageAsync(product);
         }

@@ -265,7 +265,7 @@ namespace SolbeVia.IotaReader.Desktop
 
                         }
                     }
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -297,7 +297,7 @@ namespace SolbeVia.IotaReader.Desktop
                             }
                         }
 
-                        if (_connection == null)
+                        if (connection != _connection)
                         {
                             connection.Close();
                         }
@@ -330,7 +330,7 @@ namespace SolbeVia.IotaReader.Desktop
                         }
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -368,7 +368,7 @@ namespace SolbeVia.IotaReader.Desktop
                     }
                 }
 
-                if (_connection == null)
+                if (connection != _connection)
                 {
                     connection.Close();
                 }
@@ -399,7 +399,7 @@ namespace SolbeVia.IotaReader.Desktop
                             }
                         }
 
-                        if (_connection == null)
+                        if (connection != _connection)
                         {
                             connection.Close();
                         }
@@ -437,7 +437,7 @@ namespace SolbeVia.IotaReader.Desktop
                             }
                         }
 
-                        if (_connection == null)
+                        if (connection != _connection)
                         {
                             connection.Close();
                         }
@@ -482,7 +482,7 @@ namespace SolbeVia.IotaReader.Desktop
                             }
                         }
 
-                        if (_connection == null)
+                        if (connection != _connection)
                         {
                             connection.Close();
                         }
@@ -517,7 +517,7 @@ namespace SolbeVia.IotaReader.Desktop
                         }
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -550,7 +550,7 @@ namespace SolbeVia.IotaReader.Desktop
                         }
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -588,7 +588,7 @@ namespace SolbeVia.IotaReader.Desktop
                     }
                     finally
                     {
-                        if (_connection == null)
+                        if (connection != _connection)
                         {
                             connection.Close();
                         }
@@ -629,7 +629,7 @@ namespace SolbeVia.IotaReader.Desktop
                     }
                     finally
                     {
-                        if (_connection == null)
+                        if (connection != _connection)
                         {
                             connection.Close();
                         }
@@ -668,7 +668,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -692,7 +692,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -722,7 +722,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -745,7 +745,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -769,7 +769,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -792,7 +792,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -814,7 +814,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -836,7 +836,7 @@ namespace SolbeVia.IotaReader.Desktop
                     command.ExecuteNonQuery();
                 }
 
-                if (_connection == null)
+                if (connection != _connection)
                 {
                     connection.Close();
                 }
@@ -858,7 +858,7 @@ namespace SolbeVia.IotaReader.Desktop
                         command.ExecuteNonQuery();
                     }
 
-                    if (_connection == null)
+                    if (connection != _connection)
                     {
                         connection.Close();
                     }
@@ -940,7 +940,7 @@ namespace SolbeVia.IotaReader.Desktop
                 command.ExecuteNonQuery();
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -970,7 +970,7 @@ namespace SolbeVia.IotaReader.Desktop
                 command.ExecuteNonQuery();
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -991,7 +991,7 @@ namespace SolbeVia.IotaReader.Desktop
                 command.ExecuteNonQuery();
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -1009,12 +1009,12 @@ namespace SolbeVia.IotaReader.Desktop
 
                 command.CommandText = @"INSERT OR REPLACE INTO Folders(Id, ProductTypeId, Name) VALUES(@Id, @ProductTypeId, @Name)";
                 command.Parameters.Add(new SQLiteParameter("@Id", folder.Id));
-                command.Parameters.Add(new SQLiteParameter("@ProductTypeId", folder.Type.Id));
+                command.Parameters.Add(new SQLiteParameter("@ProductTypeId", folder.Type != null ? folder.Type.Id : (object)DBNull.Value));
                 command.Parameters.Add(new SQLiteParameter("@Name", folder.Name));
                 command.ExecuteNonQuery();
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -1059,10 +1059,8 @@ namespace SolbeVia.IotaReader.Desktop
                 // Only bookmarks flagged IsDirty are written, and their flag is not cleared here,
                 // so they are written again on the next save unless the caller resets it.
                 foreach (var b in chapter.Bookmarks.Where(i => i.IsDirty))
+                using (var cmdBookmark = connection.CreateCommand())
                 {
-                    // These per-row commands are not disposed; they hold the parameters until they
-                    // are collected.
-                    var cmdBookmark = connection.CreateCommand();
                     cmdBookmark.Transaction = _transaction;
                     if (b.Id == 0)
                     {
@@ -1087,8 +1085,8 @@ namespace SolbeVia.IotaReader.Desktop
                 // Notes follow the same rule as bookmarks: only IsDirty entries are written,
                 // insert for Id zero and update otherwise.
                 foreach (var n in chapter.Notes.Where(i => i.IsDirty))
+                using (var cmdNote = connection.CreateCommand())
                 {
-                    var cmdNote = connection.CreateCommand();
                     cmdNote.Transaction = _transaction;
                     if (n.Id == 0)
                     {
@@ -1119,7 +1117,7 @@ namespace SolbeVia.IotaReader.Desktop
                 }
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -1127,11 +1125,10 @@ namespace SolbeVia.IotaReader.Desktop
 
         private void Save(LibraryItem item)
         {
-            // LoadCoverImageAsync is started and not awaited, so the cover may still be null when
-            // the INSERT OR REPLACE below runs and the stored cover can be replaced with NULL.
+            // The stored cover is loaded first, so the INSERT OR REPLACE below keeps it.
             if (item.CoverImage == null)
             {
-                LoadCoverImageAsync(item);
+                LoadCoverImageAsync(item).Wait();
             }
 
             var connection = _connection ?? new SQLiteConnection(_database);
@@ -1198,19 +1195,11 @@ namespace SolbeVia.IotaReader.Desktop
 
                
 
-                // Any failure of this statement is swallowed, so the caller's task completes
-                // normally even when nothing was written.
-                try
-                {
-                    command.ExecuteNonQuery();
-                }
-                catch (Exception)
-                {
-
-                }
+                // A failure of this statement faults the caller's task.
+                command.ExecuteNonQuery();
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -1252,7 +1241,7 @@ namespace SolbeVia.IotaReader.Desktop
                 command.ExecuteNonQuery();
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -1275,7 +1264,7 @@ namespace SolbeVia.IotaReader.Desktop
                 command.ExecuteNonQuery();
             }
 
-            if (_connection == null)
+            if (connection != _connection)
             {
                 connection.Close();
             }
@@ -1304,7 +1293,7 @@ namespace SolbeVia.IotaReader.Desktop
             }
             finally
             {
-                if (_connection == null)
+                if (connection != _connection)
                 {
                     connection.Close();
                 }
@@ -1332,7 +1321,7 @@ namespace SolbeVia.IotaReader.Desktop
             }
             finally
             {
-                if (_connection == null)
+                if (connection != _connection)
                 {
                     connection.Close();
                 }
@@ -1362,7 +1351,7 @@ namespace SolbeVia.IotaReader.Desktop
             }
             finally
             {
-                if (_connection == null)
+                if (connection != _connection)
                 {
                     connection.Close();
                 }
@@ -1392,7 +1381,7 @@ namespace SolbeVia.IotaReader.Desktop
             }
             finally
             {
-                if (_connection == null)
+                if (connection != _connection)
                 {
                     connection.Close();
                 }
@@ -1427,7 +1416,7 @@ namespace SolbeVia.IotaReader.Desktop
             }
             finally
             {
-                if (_connection == null)
+                if (connection != _connection)
                 {
                     connection.Close();
                 }
@@ -1449,9 +1438,8 @@ namespace SolbeVia.IotaReader.Desktop
                         command.Connection = connection;
                         command.CommandText = @"SELECT * FROM Chapters WHERE LibraryItemId = @LibraryItemId ORDER BY PlayOrder";
                         command.Parameters.Add(new SQLiteParameter("@LibraryItemId", item.Id));
-                        // The reader, bookmark and note readers here are not disposed, so they
-                        // stay open until the connection closes; on the shared transaction
-                        // connection they stay open until Commit or Rollback.
+                        // The reader, bookmark and note readers here are closed once read, so none
+                        // stays open on the shared transaction connection.
                         var reader = command.ExecuteReader();
 
                         var chapters = new List<Chapter>();
@@ -1471,19 +1459,20 @@ namespace SolbeVia.IotaReader.Desktop
                             {
                                 chapter.Bookmarks.Add(ReadBookmark(readerBookmark));
                             }
+                            readerBookmark.Close();
 
                             var cmdNote = connection.CreateCommand();
                             cmdNote.Transaction = _transaction;
                             cmdNote.CommandText = @"SELECT * FROM Notes WHERE ChapterId = @ChapterId";
                             cmdNote.Parameters.Add(new SQLiteParameter("@ChapterId", chapter.Id));
-                            // The note reader reuses the bookmark reader variable, so the bookmark
-                            // reader is no longer referenced but is not closed.
+                            // The note reader reuses the bookmark reader variable.
                             readerBookmark = cmdNote.ExecuteReader();
 
                             while (readerBookmark.Read())
                             {
                                 chapter.Notes.Add(ReadNote(readerBookmark));
                             }
+                            readerBookmark.Close();
 
                             // A NULL or zero ParentId makes the chapter a root; any other value
                             // attaches it under an already built chapter with that Id, searching
@@ -1504,10 +1493,11 @@ namespace SolbeVia.IotaReader.Desktop
                                 chapter.Parent = parent;
                             }
                         }
+                        reader.Close();
 
                         // Only a connection opened by this call is closed; the shared transaction
                         // connection is left open for later commands.
-                        if (_connection == null)
+                        if (connection != _connection)
                         {
                             connection.Close();
                         }

@@ -43,7 +43,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private int _lineFrom = 0;
         private int _startNew = 0;
         private bool _new = false;
-        static bool _stop = false;
+        bool _stop = false;
         static bool _stopped = true;
         List<string> contList = null;
         int _pagesCount2;
@@ -94,8 +94,8 @@ namespace SolbeVia.IotaReader.Desktop.Views
 
 			_browserEvents.OnNextChapter += () =>
 			{
-				// -1 makes reading start from the first line of the next page's text.
-				_lineCount = -1;
+				// 0 makes reading start from the first line of the next page's text.
+				_lineCount = 0;
                 if (ViewModel.NextChapterCommand.CanExecute(null))
                 {
                     ViewModel.NextChapterCommand.Execute(null);
@@ -104,7 +104,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
 
 			_browserEvents.OnPreviousChapter += () =>
 			{
-				_lineCount = -1;
+				_lineCount = 0;
 				if (ViewModel.PreviousChapterCommand.CanExecute(null))
 				{
 					ViewModel.PreviousChapterCommand.Execute(null);
@@ -148,19 +148,11 @@ namespace SolbeVia.IotaReader.Desktop.Views
                         ViewModel.GetTextCommand.Execute(null);
 
                         // CurrentText from the view model is compared with "<chapter id>_<page>".
-                        // When it is empty or names another page, reading restarts: from line 0
-                        // right after play was pressed (_startNew is 1), otherwise from -1, which
-                        // GetLine also treats as the first line.
+                        // When it is empty or names another page, reading restarts from line 0,
+                        // the first line, whether or not play was just pressed.
                         if (string.IsNullOrEmpty(ViewModel.CurrentText) || (ViewModel.CurrentText != ViewModel.CurrentChapter.Id + "_" + ViewModel.CurrentPage))
                         {
-                            if (_startNew == 1)
-                            {
-                                _lineCount = 0;
-                            }
-                            else
-                            {
-                                _lineCount = -1;
-                            }
+                            _lineCount = 0;
                             _startNew = 0;
                         }
                         // Wakes DoWork after it paused at the end of the previous page, so reading
@@ -209,6 +201,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
                          {
                             string content = ViewModel.FormatChapterContent2(ViewModel.GetChapterContent(chapter), chapter.Id);
                             contList.Add(content);
+                            _pagesCount2 += 1;
                          }
                         catch (Exception ex)
                          {
@@ -216,7 +209,6 @@ namespace SolbeVia.IotaReader.Desktop.Views
                          }
 
                         _lastChapterId = chapter.Id;
-                        _pagesCount2 += 1;
                      }
                      DoSomethingAsynchronous();
 
@@ -408,6 +400,9 @@ namespace SolbeVia.IotaReader.Desktop.Views
 		private void Signout(GenericMessage<Signout> message)
 		{
 			_messenger.Unregister(this);
+			// The view is left for good: the reading thread, paused or not, ends.
+			_shutdownEvent.Set();
+			_pauseEvent.Set();
 		}
 
 		private void ConnectionProblem(GenericMessage<ConnectionProblem> message)
@@ -520,8 +515,11 @@ namespace SolbeVia.IotaReader.Desktop.Views
                 AudioButton.Click += audioStop_OnClick;
                 this.AudioImage.Source = new BitmapImage(new Uri("/Assets/Images/stop.png", UriKind.Relative));
             }
-            catch(Exception)
-            {}
+            catch(Exception ex)
+            {
+                _stopped = true;
+                MessageBox.Show(ex.Message);
+            }
         }
         /// <summary>
         /// Resetting _pauseEvent pauses DoWork before its next line. _stopped makes the
@@ -779,24 +777,28 @@ namespace SolbeVia.IotaReader.Desktop.Views
                     break;
                 Process process = new Process();
                 _process = process;
+                // The line being read; the counter moves on from it only if no new page has reset
+                // the counter meanwhile.
+                int lineCount = _lineCount;
                 
                 try
                 {
                     // _lineCount picks the line of _currentText to speak. It counts lines from
-                    // zero, so a value of -1 reads no lines and takes the first.
-                    string line = GetLine(_lineCount);
+                    // zero.
+                    string line = GetLine(lineCount);
                     // Past the last line of the page: the counter goes back to zero and the loop
-                    // pauses until the page-content handler sets _pauseEvent again for the next
-                    // page.
+                    // pauses, with nothing spoken, until the page-content handler sets
+                    // _pauseEvent again for the next page.
                     if (line == null)
                     {
                         _lineCount = 0;
                         _pauseEvent.Reset();
+                        continue;
                     }
                     // The line is handed to eSpeak through a UTF-8 file in the user's application
                     // data folder, and the same file is rewritten for every line.
                     File.WriteAllText(_espeakPath2 + "\\test0.txt", line, Encoding.UTF8);
-                    process.StartInfo.Arguments = "-vka+fka --path=\"" + _espeakPath + "\\espeak\" -b1 -f" + _espeakPath2 + "\\test0.txt";
+                    process.StartInfo.Arguments = "-vka+fka --path=\"" + _espeakPath + "\\espeak\" -b1 -f \"" + _espeakPath2 + "\\test0.txt\"";
                 }
                 catch (Exception noLine)
                 {
@@ -810,7 +812,21 @@ namespace SolbeVia.IotaReader.Desktop.Views
                 // _espeakPath is the application base directory, which ends with a separator, so
                 // the relative espeak folder joins directly.
                 process.StartInfo.FileName = _espeakPath + @"espeak\espeak.exe";
-                process.Start();
+                try
+                {
+                    process.Start();
+                }
+                catch (Exception noEspeak)
+                {
+                    // eSpeak cannot be started (it is not shipped): reading stops as with the stop
+                    // button, and the cause is shown.
+                    Dispatcher.Invoke(() =>
+                    {
+                        if (!_stopped) audioStop_OnClick(AudioButton, null);
+                        MessageBox.Show(noEspeak.Message);
+                    });
+                    continue;
+                }
                 // Reads all of standard output before WaitForExit, so a full output pipe cannot
                 // block the child while this thread waits.
                 string result = process.StandardOutput.ReadToEnd();
@@ -820,7 +836,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
                 System.Console.WriteLine("Thread is running " + _lineCount);
                 // Moves to the next line after the process exits, so lines are spoken one at a
                 // time and in order.
-                _lineCount += 1;
+                Interlocked.CompareExchange(ref _lineCount, lineCount + 1, lineCount);
             }
  
         }

@@ -178,9 +178,13 @@ namespace SolbeVia.IotaReader.Desktop.Views
             AuthorsView.ItemsSource = null;
             AuthorsView.Visibility = Visibility.Collapsed;
             AuthorsViewScroll.Visibility = Visibility.Collapsed;
+            ListViewView.ItemsSource = null;
+            ListViewView.Visibility = Visibility.Collapsed;
+            ListViewScroll.Visibility = Visibility.Collapsed;
             ViewModel.FilterCommand.Execute(SortType.Last);
             ProductsView.ItemsSource = ViewModel.LibraryItems;
             ProductsView.Visibility = Visibility.Visible;
+            _sortType = SortType.Last;
         }
 
         private void txtSearch_TextChanged(object sender, TextChangedEventArgs e)
@@ -236,6 +240,11 @@ namespace SolbeVia.IotaReader.Desktop.Views
         void Completed(object obj, AsyncCompletedEventArgs args)
         {
             ViewModel.IsBusy = false;
+            if (args.Error != null)
+            {
+                MessageBox.Show(args.Error.Message);
+                return;
+            }
             Process.Start(_folder + "\\setup.exe");
             SignOutButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             Application.Current.Shutdown();
@@ -327,7 +336,6 @@ namespace SolbeVia.IotaReader.Desktop.Views
                 int id = Convert.ToInt32(menu.Tag.ToString().Split('-')[1]);
                 Folder folder = FolderList.GetFolder(id);
                 ViewModel.SelectedFolder = folder;
-                MessageBox.Show(id.ToString(), "folder");
             }
             else
             {
@@ -487,25 +495,32 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private async void DoUpdateCheck()
         {
             _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IotaReader");
-            var server = _kernel.Get<IBackendProxy>();
-            var api = _kernel.Get<IBackendSessionManager>();
-            string serverVersionString = await server.GetLatestVersionNumber(api.Session);
-            if (serverVersionString.Contains(";"))
+            try
             {
-                int serverVersion = Convert.ToInt32(serverVersionString.Split(';')[0]);
-                if ((serverVersion > -1 && serverVersion > 11))
+                var server = _kernel.Get<IBackendProxy>();
+                var api = _kernel.Get<IBackendSessionManager>();
+                string serverVersionString = await server.GetLatestVersionNumber(api.Session);
+                if (serverVersionString.Contains(";"))
                 {
-                    ChangeVersion(serverVersionString);
-                    var caption = (string)Application.Current.FindResource("newVersionMessageTitle");
-                    if (MessageBox.Show(
-                        (string)Application.Current.FindResource("newVersionMessage"),
-                        caption,
-                        MessageBoxButton.YesNo, MessageBoxImage.Question)
-                    == MessageBoxResult.Yes)
+                    int serverVersion = Convert.ToInt32(serverVersionString.Split(';')[0]);
+                    if ((serverVersion > -1 && serverVersion > 11))
                     {
-                        VersionButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                        ChangeVersion(serverVersionString);
+                        var caption = (string)Application.Current.FindResource("newVersionMessageTitle");
+                        if (MessageBox.Show(
+                            (string)Application.Current.FindResource("newVersionMessage"),
+                            caption,
+                            MessageBoxButton.YesNo, MessageBoxImage.Question)
+                        == MessageBoxResult.Yes)
+                        {
+                            VersionButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                        }
                     }
                 }
+            }
+            catch
+            {
+                // ignored
             }
         }
     }

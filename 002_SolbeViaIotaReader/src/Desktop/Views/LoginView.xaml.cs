@@ -5,6 +5,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
     using System.Globalization;
     using System.Linq;
     using System.Threading;
+    using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Interop;
@@ -168,7 +169,10 @@ namespace SolbeVia.IotaReader.Desktop.Views
 
                     App.LoadContent(catview);
                 }
-            });             
+            }).ContinueWith(task => Application.Current.Dispatcher.Invoke(() =>
+                // Any failure ends in the task that the async lambda returns, so it is shown here.
+                MessageBox.Show(task.Exception.GetBaseException().Message, (string)Application.Current.FindResource("InvalidLoginMessageTitle"), MessageBoxButton.OK, MessageBoxImage.Warning)),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public ComboBox LComboBox
