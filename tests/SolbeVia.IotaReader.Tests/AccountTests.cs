@@ -94,7 +94,7 @@ namespace SolbeVia.IotaReader.Tests
             var listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:" + port + "/");
             listener.Start();
-            var answer = listener.GetContextAsync().ContinueWith(request =>
+            listener.GetContextAsync().ContinueWith(request =>
             {
                 var page = System.Text.Encoding.UTF8.GetBytes("<html><body>It works!</body></html>");
                 request.Result.Response.OutputStream.Write(page, 0, page.Length);

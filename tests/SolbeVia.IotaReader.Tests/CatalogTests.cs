@@ -155,8 +155,7 @@ namespace SolbeVia.IotaReader.Tests
 
             await window.Run(() => { catalog.FilterCommand.Execute(SortType.Books); return true; });
             await Fixtures.Until(() => !catalog.IsBusy);
-            await window.Run(() => catalog.LibraryItems.Count);
-            Assert.Empty(catalog.LibraryItems);
+            Assert.Equal(0, await window.Run(() => catalog.LibraryItems.Count));
         }
 
         [Fact]

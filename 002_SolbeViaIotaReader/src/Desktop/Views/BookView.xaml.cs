@@ -41,7 +41,6 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private string _espeakPath = AppDomain.CurrentDomain.BaseDirectory.ToString();
         string _espeakPath2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IotaReader");
         private int _lineFrom = 0;
-        private int _startNew = 0;
         private bool _new = false;
         bool _stop = false;
         static bool _stopped = true;
@@ -153,7 +152,6 @@ namespace SolbeVia.IotaReader.Desktop.Views
                         if (string.IsNullOrEmpty(ViewModel.CurrentText) || (ViewModel.CurrentText != ViewModel.CurrentChapter.Id + "_" + ViewModel.CurrentPage))
                         {
                             _lineCount = 0;
-                            _startNew = 0;
                         }
                         // Wakes DoWork after it paused at the end of the previous page, so reading
                         // continues on the new page.
@@ -494,7 +492,6 @@ namespace SolbeVia.IotaReader.Desktop.Views
 
             try 
             {
-                _startNew = 1;
                 BookReaderWeb.InvokeScript("audioPlay");
                 // _stop becomes true once the thread exists, so the thread is created only on the
                 // first play, and every later play just sets _pauseEvent.
