@@ -120,11 +120,11 @@ namespace SolbeVia.IotaReader.Common
     {
       get
       {
-        var foldes = _repository.GetFoldersAsync().Result;
-        if (!foldes.Any() && !string.IsNullOrWhiteSpace(_sessionManager.Session.Token))
-          foldes = _backendProxy.GetFoldersAsync(_sessionManager.Session).Result;
+        var folders = _repository.GetFoldersAsync().Result;
+        if (!folders.Any() && !string.IsNullOrWhiteSpace(_sessionManager.Session.Token))
+          folders = _backendProxy.GetFoldersAsync(_sessionManager.Session).Result;
 
-        return foldes;
+        return folders;
       }
     }
     public Languages SelectedLanguage { get { return _selectedLanguage; } set { _selectedLanguage = value; this.RaisePropertyChanged("SelectedLanguage"); } }
@@ -168,7 +168,7 @@ namespace SolbeVia.IotaReader.Common
 
       messenger.Register<GenericMessage<SyncProducts>>(this, SyncProducts);
       messenger.Register<GenericMessage<Signout>>(this, Signout);
-      this._syncTask = new Task(new Action(TrySync));
+      this._syncTask = new Task(TrySync);
       this._folderAll = new Folder()
       {
         Name = "ყველა"
@@ -223,11 +223,11 @@ namespace SolbeVia.IotaReader.Common
           if (item == null)
             continue;
 
-          _dispatcher.Invoke((Action)(() =>
+          _dispatcher.Invoke(() =>
                   {
                     item.IsDownloading = false;
                     item.IsDownloaded = true;
-                  }));
+                  });
         }
         else if (LibraryItems[0] is AuthorProducts)
         {
@@ -235,14 +235,14 @@ namespace SolbeVia.IotaReader.Common
           if (auth == null)
             continue;
 
-          _dispatcher.Invoke((Action)(() =>
+          _dispatcher.Invoke(() =>
                   {
                     // Single throws if the group holds the id twice; the enclosing FirstOrDefault
                     // has already proven there is at least one.
                     LibraryItem single = auth.Products.Single(p => p.Id == li.Id);
                     single.IsDownloading = false;
                     single.IsDownloaded = true;
-                  }));
+                  });
         }
       }
     }
@@ -262,16 +262,16 @@ namespace SolbeVia.IotaReader.Common
 
     private async void FillFolders(SortType type)
     {
-      this._dispatcher.Invoke((Action)(() =>
+      this._dispatcher.Invoke(() =>
       {
         Folders.Clear();
         Folders.Add(_folderAll);
-      }));
+      });
       var folders = await _repository.GetFoldersAsync();
       string typeName = type == SortType.Periodics ? TYPE_PERIODIC : TYPE_BOOK;
       foreach (Folder folder in folders.Where(f => f.Type.Name == typeName))
       {
-        this._dispatcher.Invoke((Action)(() => CatalogViewModel.Folders.Add(folder)));
+        this._dispatcher.Invoke(() => CatalogViewModel.Folders.Add(folder));
       }
     }
 
@@ -285,7 +285,7 @@ namespace SolbeVia.IotaReader.Common
       var msg = new GenericMessage<ConnectionProblem>(new ConnectionProblem(true));
       try
       {
-        this._dispatcher.Invoke((Action)(() => IsBusy = true));
+        this._dispatcher.Invoke(() => IsBusy = true);
         _repository.BeginTransaction();
 
         var existingTypes = await _repository.GetProductTypesAsync();
@@ -304,8 +304,8 @@ namespace SolbeVia.IotaReader.Common
         // The selected folder id is captured before the folder list is rebuilt, so the same folder
         // can be reselected afterwards by id; 0 means none or the "all" folder.
         var folderId = SelectedFolder == null ? 0 : SelectedFolder.Id;
-        this._dispatcher.Invoke((Action)(() => CatalogViewModel.Folders.Clear()));
-        this._dispatcher.Invoke((Action)(() => CatalogViewModel.Folders.Add(_folderAll)));
+        this._dispatcher.Invoke(() => CatalogViewModel.Folders.Clear());
+        this._dispatcher.Invoke(() => CatalogViewModel.Folders.Add(_folderAll));
         foreach (Folder t in folders)
           await _repository.SaveAsync(t);
 
@@ -315,7 +315,7 @@ namespace SolbeVia.IotaReader.Common
         string typeName = this.SortType == SortType.Periodics ? TYPE_PERIODIC : TYPE_BOOK;
         foreach (Folder t in storedFolders.Where(f => f.Type.Name == typeName && folders.Any(s => s.Id == f.Id)))
         {
-          this._dispatcher.Invoke((Action)(() => CatalogViewModel.Folders.Add(t)));
+          this._dispatcher.Invoke(() => CatalogViewModel.Folders.Add(t));
         }
         // Folders missing from the server reply are deleted only after the new ones are saved,
         // within the same transaction.
@@ -339,16 +339,16 @@ namespace SolbeVia.IotaReader.Common
         {
           // Local reading state (downloaded flag, progress, last chapter and page, open date)
           // survives the sync; the server copy would otherwise overwrite it.
-          LibraryItem p1 = existingProducts.FirstOrDefault(ep => ep.Id == p.Id);
+          LibraryItem stored = existingProducts.FirstOrDefault(ep => ep.Id == p.Id);
 
-          if (p1 != null)
+          if (stored != null)
           {
-            p.IsDownloaded = p1.IsDownloaded;
-            p.CurrentProgress = p1.CurrentProgress;
-            p.LastChapterId = p1.LastChapterId;
-            p.ReadProgress = p1.ReadProgress;
-            p.LastPageNumber = p1.LastPageNumber;
-            p.OpenDate = p1.OpenDate;
+            p.IsDownloaded = stored.IsDownloaded;
+            p.CurrentProgress = stored.CurrentProgress;
+            p.LastChapterId = stored.LastChapterId;
+            p.ReadProgress = stored.ReadProgress;
+            p.LastPageNumber = stored.LastPageNumber;
+            p.OpenDate = stored.OpenDate;
           }
 
           await _backendProxy.GetCoverImageAsync(p, p.Publisher);
@@ -377,7 +377,7 @@ namespace SolbeVia.IotaReader.Common
       }
       finally
       {
-        this._dispatcher.Invoke((Action)(() => IsBusy = false));
+        this._dispatcher.Invoke(() => IsBusy = false);
       }
     }
 
@@ -385,7 +385,7 @@ namespace SolbeVia.IotaReader.Common
     {
       try
       {
-        _dispatcher.Invoke((Action)(() => IsBusy = true));
+        _dispatcher.Invoke(() => IsBusy = true);
         _repository.BeginTransaction();
         await _repository.DeleteEpubFileAsync(item.Id);
         await _repository.DeleteChaptersAsync(item);
@@ -397,7 +397,7 @@ namespace SolbeVia.IotaReader.Common
         // Chapters are cleared in memory only after the commit, so a failed delete keeps the
         // chapter list intact.
         item.Chapters.Clear();
-        _dispatcher.Invoke((Action)(() => IsBusy = false));
+        _dispatcher.Invoke(() => IsBusy = false);
       }
       catch (Exception)
       {
@@ -405,7 +405,7 @@ namespace SolbeVia.IotaReader.Common
       }
       finally
       {
-        _dispatcher.Invoke((Action)(() => IsBusy = false));
+        _dispatcher.Invoke(() => IsBusy = false);
       }
     }
 
@@ -415,7 +415,7 @@ namespace SolbeVia.IotaReader.Common
         return;
       try
       {
-        _dispatcher.Invoke((Action)(() => IsBusy = true));
+        _dispatcher.Invoke(() => IsBusy = true);
         var data = await _repository.GetProductsAsync(SearchText, true);
 
         LibraryItems.Clear();
@@ -433,7 +433,7 @@ namespace SolbeVia.IotaReader.Common
       }
       finally
       {
-        _dispatcher.Invoke((Action)(() => IsBusy = false));
+        _dispatcher.Invoke(() => IsBusy = false);
       }
     }
 
@@ -465,10 +465,8 @@ namespace SolbeVia.IotaReader.Common
         {
           lock (_downloadingEpubs)
             _downloadingEpubs.Add(item);
-          _dispatcher.Invoke((Action)(() => item.IsDownloading = true));
-          var erpubTask = _backendProxy.DownloadProductAsync(item, _sessionManager.Session);
-          erpubTask.Wait();
-          byte[] dataBytes = erpubTask.Result;
+          _dispatcher.Invoke(() => item.IsDownloading = true);
+          byte[] dataBytes = _backendProxy.DownloadProductAsync(item, _sessionManager.Session).Result;
           using (var archive = new ZipArchive(new MemoryStream(dataBytes)))
           {
             // Single throws when the archive has no entry or more than one entry with this name;
@@ -508,13 +506,13 @@ namespace SolbeVia.IotaReader.Common
           // write rolls both back together.
           _repository.WriteEpubAsync(dataBytes, item.Id).Wait();
           _repository.Commit();
-          _dispatcher.Invoke((Action)(() => item.IsDownloaded = true));
+          _dispatcher.Invoke(() => item.IsDownloaded = true);
         }
         catch (Exception ex)
         {
           MessageBox.Show(ex.Message);
           _repository.Rollback();
-          _dispatcher.Invoke((Action)(() => item.IsDownloaded = false));
+          _dispatcher.Invoke(() => item.IsDownloaded = false);
           // Any failure, including a bad archive, discards the current session and requests a new
           // one, not only authentication errors.
           _sessionManager.Session = new SessionToken();
@@ -522,16 +520,16 @@ namespace SolbeVia.IotaReader.Common
         }
         finally
         {
-          _dispatcher.Invoke((Action)(() => item.IsDownloading = false));
+          _dispatcher.Invoke(() => item.IsDownloading = false);
           // Removing the item raises CollectionChanged, which copies the downloaded state onto the
           // matching entry in the visible list; the lock guards against FillCollection reading the
           // set concurrently. The removal runs on the UI thread, so this thread never holds the
           // lock while it waits for that thread, which may be waiting for the lock in FillCollection.
-          _dispatcher.Invoke((Action)(() =>
+          _dispatcher.Invoke(() =>
           {
             lock (_downloadingEpubs)
               _downloadingEpubs.Remove(item);
-          }));
+          });
         }
       });
     }
@@ -561,7 +559,7 @@ namespace SolbeVia.IotaReader.Common
           item.LastChapterId = libraryItem.LastChapterId;
           item.ReadProgress = libraryItem.ReadProgress;
         }
-        _dispatcher.Invoke((Action)(() => this.LibraryItems.Add(item)));
+        _dispatcher.Invoke(() => this.LibraryItems.Add(item));
       }
     }
 
@@ -583,7 +581,7 @@ namespace SolbeVia.IotaReader.Common
     {
       try
       {
-        _dispatcher.Invoke((Action)(() => LibraryItems.Clear()));
+        _dispatcher.Invoke(() => LibraryItems.Clear());
 
         // Folders are refilled only when switching into or out of periodicals, because books and
         // authors share the book folders.
@@ -636,7 +634,7 @@ namespace SolbeVia.IotaReader.Common
       {
         // IsBusy is cleared here, not in DoFilter, because DoFilterImpl is async void and finishes
         // after DoFilter returns.
-        _dispatcher.Invoke((Action)(() => IsBusy = false));
+        _dispatcher.Invoke(() => IsBusy = false);
       }
     }
 
@@ -647,7 +645,7 @@ namespace SolbeVia.IotaReader.Common
       if (IsBusy) return;
       try
       {
-        _dispatcher.Invoke((Action)(() => IsBusy = true));
+        _dispatcher.Invoke(() => IsBusy = true);
 
         DoFilterImpl(type);
 
