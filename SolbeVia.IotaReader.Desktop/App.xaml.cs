@@ -175,9 +175,7 @@ namespace SolbeVia.IotaReader.Desktop
 
                 // The key check avoids a lookup failure on dictionaries without culture metadata.
                 // Only an exact "en-US" match counts.
-                var dictS = BaseModel.Instance.ImportCatalog.ResourceDictionaryList.Where(d => d.Metadata.ContainsKey("Culture") && d.Metadata["Culture"].ToString().Equals(cultureCode));
-
-                var dict = dictS.FirstOrDefault();
+                var dict = BaseModel.Instance.ImportCatalog.ResourceDictionaryList.Where(d => d.Metadata.ContainsKey("Culture") && d.Metadata["Culture"].ToString().Equals(cultureCode)).FirstOrDefault();
 
                 // If no dictionary matches, no texts are merged.
                 if (dict != null && dict.Value != null)
@@ -193,8 +191,8 @@ namespace SolbeVia.IotaReader.Desktop
         protected override void OnExit(ExitEventArgs e)
         {
             base.OnExit(e);
-            //Mientras crear cache sea distinto del valor por defecto
-            if (CatalogView.CrearCache != false)
+            //Mientras ClearCache sea distinto del valor por defecto
+            if (CatalogView.ClearCache != false)
             {
                 var config = new DesktopConfigProvider();
                 var username = config.Username;
@@ -215,7 +213,7 @@ namespace SolbeVia.IotaReader.Desktop
             }
         }
 
-        private void _Regis_HotKey()
+        private void RegisterHotKey()
         {
         }
 

@@ -50,13 +50,13 @@ namespace SolbeVia.IotaReader.Desktop
         public delegate void PageContent(string cont);
         public delegate void PageLoaded();
         public delegate void PagesCount(int count);
-        public delegate void Paramless();
+        public delegate void Parameterless();
         public delegate void SlideStatus(int value);
         public delegate void ZoomChanged(decimal zoom);
 
-        public event Paramless OnNextChapter;
-        public event Paramless OnPreviousChapter;
-        public event Paramless OnScolio;
+        public event Parameterless OnNextChapter;
+        public event Parameterless OnPreviousChapter;
+        public event Parameterless OnScolio;
         public event PageChanged OnPageChanged;
         public event PageContent OnPageContent;
         public event PagesCount OnPagesCount;
@@ -64,7 +64,7 @@ namespace SolbeVia.IotaReader.Desktop
         public event GoToPage OnGoToPage;
         public event SlideStatus OnSlideStatus;
         public event ZoomChanged OnZoomChanged;
-        public event Paramless OnBookLoaded;
+        public event Parameterless OnBookLoaded;
 
         public void NextChapter()
         {

@@ -62,9 +62,9 @@ namespace SolbeVia.IotaReader.Common
         /// <summary>
         /// True when at least x folders are recorded; x of zero or less is always true.
         /// </summary>
-        public static Boolean TrueCount(int x)
+        public static Boolean HasAtLeast(int x)
         {
-            return (_list.Count >= x) ? true : false;
+            return _list.Count >= x;
         }
 
         public static void ClearList()

@@ -37,11 +37,11 @@ namespace SolbeVia.IotaReader.Common
        {
            thisPage = null;
 
-           foreach (var chap in _list)
+           foreach (var page in _list)
            {
-               if (chap.Id == id)
+               if (page.Id == id)
                {
-                   thisPage = chap;
+                   thisPage = page;
                    break;
                }
            }
@@ -58,19 +58,19 @@ namespace SolbeVia.IotaReader.Common
        }
 
        /// <summary>
-       /// True only on an exact count match, unlike TrueCount, which accepts any count of x or
+       /// True only on an exact count match, unlike HasAtLeast, which accepts any count of x or
        /// more.
        /// </summary>
-       public static Boolean AllItems(int count)
+       public static Boolean HasExactly(int count)
        {
            if (count == _list.Count) { return true; }
            return false;
        }
 
 
-       public static Boolean TrueCount(int x)
+       public static Boolean HasAtLeast(int x)
        {
-           return (_list.Count >= x) ? true : false;
+           return _list.Count >= x;
        }
 
        public static void ClearList()

@@ -47,7 +47,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private readonly SolbeVia.IotaReader.Common.IBackendProxy _backendProxy;
         private readonly SolbeVia.IotaReader.Common.IBackendSessionManager _sessionManager;
         private readonly SolbeVia.IotaReader.Common.IThreadDispatcher _dispatcher;
-        public static bool CrearCache { get; set; }
+        public static bool ClearCache { get; set; }
 
         private CatalogViewModel ViewModel { get { return DataContext as CatalogViewModel; } }
 
@@ -68,7 +68,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
             }
         }
 
-        private void Pass(Folder folder)
+        private void RecordFolder(Folder folder)
         {
             if (!FolderList.HasFolder(folder))
                 FolderList.Record(folder);
@@ -203,9 +203,9 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private void SyncButton_Click(object sender, RoutedEventArgs e)
         {
             MenuToggle.IsChecked = false;
-            var msg = _kernel.Get<GalaSoft.MvvmLight.Messaging.IMessenger>();
-            var messg = new GenericMessage<SyncProducts>(new SyncProducts());
-            msg.Send(messg);
+            var messenger = _kernel.Get<GalaSoft.MvvmLight.Messaging.IMessenger>();
+            var msg = new GenericMessage<SyncProducts>(new SyncProducts());
+            messenger.Send(msg);
             Load();
         }
 
@@ -232,9 +232,9 @@ namespace SolbeVia.IotaReader.Desktop.Views
             ViewModel.IsBusy = true;
             _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IotaReader");
             MenuToggle.IsChecked = false;
-            var wb = new WebClient();
-            wb.DownloadFileCompleted += Completed;
-            wb.DownloadFileAsync(new Uri("https://books.example/windows/iota.exe"), _folder + "\\setup.exe");
+            var webClient = new WebClient();
+            webClient.DownloadFileCompleted += Completed;
+            webClient.DownloadFileAsync(new Uri("https://books.example/windows/iota.exe"), _folder + "\\setup.exe");
         }
 
         void Completed(object obj, AsyncCompletedEventArgs args)
@@ -282,7 +282,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
             {
                 try
                 {
-                    CrearCache = true;
+                    ClearCache = true;
                     SignOutButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     System.Windows.Forms.Application.Restart();
                     Application.Current.Shutdown();
@@ -430,16 +430,16 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private void LanguageComboBox_Loaded(object sender, RoutedEventArgs e)
         {
             var comboBox = sender as ComboBox;
-            var tmpList = ViewModel.LoadResources();
-            var api = _kernel.Get<IBackendSessionManager>();
+            var languages = ViewModel.LoadResources();
+            var sessionManager = _kernel.Get<IBackendSessionManager>();
             if (comboBox != null)
             {
-                comboBox.ItemsSource = tmpList;
+                comboBox.ItemsSource = languages;
                 ViewModel.PreviousLanguage = ViewModel.LanguageList.FirstOrDefault();
-                if (api.SelectedLanguage != null)
+                if (sessionManager.SelectedLanguage != null)
                 {
-                    this.ViewModel.SelectedLanguage = api.SelectedLanguage;
-                    ViewModel.PreviousLanguage = api.SelectedLanguage;
+                    this.ViewModel.SelectedLanguage = sessionManager.SelectedLanguage;
+                    ViewModel.PreviousLanguage = sessionManager.SelectedLanguage;
                     comboBox.SelectedIndex = ViewModel.SelectedLanguage.Number;
                 }
                 else
@@ -498,12 +498,12 @@ namespace SolbeVia.IotaReader.Desktop.Views
             try
             {
                 var server = _kernel.Get<IBackendProxy>();
-                var api = _kernel.Get<IBackendSessionManager>();
-                string serverVersionString = await server.GetLatestVersionNumber(api.Session);
+                var sessionManager = _kernel.Get<IBackendSessionManager>();
+                string serverVersionString = await server.GetLatestVersionNumber(sessionManager.Session);
                 if (serverVersionString.Contains(";"))
                 {
                     int serverVersion = Convert.ToInt32(serverVersionString.Split(';')[0]);
-                    if ((serverVersion > -1 && serverVersion > 11))
+                    if ((serverVersion > -1 && serverVersion > App.CURRENT_VERSION))
                     {
                         ChangeVersion(serverVersionString);
                         var caption = (string)Application.Current.FindResource("newVersionMessageTitle");

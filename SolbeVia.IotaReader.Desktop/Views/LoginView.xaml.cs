@@ -153,21 +153,17 @@ namespace SolbeVia.IotaReader.Desktop.Views
 
                             MessageBox.Show((string)Application.Current.FindResource("InvalidPrivateKeyMessage"), messageboxTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
 
-                            LoginView loginview = this._kernel.Get<LoginView>();
-
-                            App.LoadContent(loginview);
+                            App.LoadContent(this._kernel.Get<LoginView>());
                             return;
                         }
                         await repo.WritePrivateKeyAsync(key);
                     }
 
-                    var viewmodel = this._kernel.Get<BookView>();
+                    this._kernel.Get<BookView>();
                     // Read after the language switch, so the label follows the chosen language.
                     AllString.Name = (string)Application.Current.FindResource("AllString");
 
-                    CatalogView catview = this._kernel.Get<CatalogView>();
-
-                    App.LoadContent(catview);
+                    App.LoadContent(this._kernel.Get<CatalogView>());
                 }
             }).ContinueWith(task => Application.Current.Dispatcher.Invoke(() =>
                 // Any failure ends in the task that the async lambda returns, so it is shown here.
@@ -215,20 +211,20 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private void LanguageComboBox_Loaded(object sender, RoutedEventArgs e)
         {
             var combo = sender as ComboBox;
-            List<Languages> listlanguage = this.ViewModel.LoadResources();
+            List<Languages> languages = this.ViewModel.LoadResources();
 
-            var backend = this._kernel.Get<IBackendSessionManager>();
+            var sessionManager = this._kernel.Get<IBackendSessionManager>();
 
             if (combo != null)
             {
-                combo.ItemsSource = listlanguage;
+                combo.ItemsSource = languages;
                 // The first language counts as the one in effect, so the first switch removes its
                 // dictionary.
                 this.ViewModel.PreviousLanguage = this.ViewModel.LanguageList.FirstOrDefault();
 
-                if (backend.SelectedLanguage != null)
+                if (sessionManager.SelectedLanguage != null)
                 {
-                    this.ViewModel.SelectedLanguage = backend.SelectedLanguage;
+                    this.ViewModel.SelectedLanguage = sessionManager.SelectedLanguage;
                     combo.SelectedIndex = this.ViewModel.SelectedLanguage.Number;
                 }
                 else
