@@ -15,13 +15,13 @@ namespace SolbeVia.IotaReader.Common
   public interface IRepository
   {
     Task SaveAsync<T>(T entity) where T : class;
-    Task SaveAsync<T>(T entity, string line, bool t) where T : class;
+    Task SaveAsync<T>(T entity, string line, bool isLine) where T : class;
     Task DeleteAsync<T>(T entity) where T : class;
     Task<T> GetAsync<T>(int id) where T : class;
     Task<IEnumerable<ProcessName>> GetBlacklistedProcessesAsync();
     Task<IEnumerable<ProductType>> GetProductTypesAsync();
     Task<Languages> GetLanguagesAsync();
-    string GetTextAsync();
+    string GetText();
     Task<IEnumerable<Folder>> GetFoldersAsync();
     Task<IEnumerable<LibraryItem>> GetProductsAsync(bool includeCoverImages);
     Task<IEnumerable<LibraryItem>> GetProductsAsync(string searchText, bool includeCoverImages);

@@ -184,7 +184,7 @@ namespace SolbeVia.IotaReader.Common
   {
     public Chapter Chapter { get; set; }
     public string[] ShortText { get; set; }
-    public string MagicClass { get; set; }
+    public string CssClass { get; set; }
   }
 
   public class Pages

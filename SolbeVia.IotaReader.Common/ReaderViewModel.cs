@@ -23,7 +23,7 @@ namespace SolbeVia.IotaReader.Common
     private const string SCOLIO_PLACEHOLDER = "*****ScolioPlaceHolder*****";
     private const string BODY_CLASS_PLACEHOLDER = "*****BodyClassPlaceHolder*****";
     private const string START_PAGE_PLACEHOLDER = "*****StartPagePlaceHolder*****";
-    private const string SLIDE_STATUS = "*****SlideStatusPlaceHolder*****";
+    private const string SLIDE_STATUS_PLACEHOLDER = "*****SlideStatusPlaceHolder*****";
     private const string CHAPTER_ID_PLACEHOLDER = "*****ChapterIdPlaceHolder*****";
     private const string STYLE_PLACEHOLDER = "*****StylePlaceHolder*****";
     private const string ZOOM_PLACEHOLDER = "*****FontSizePlaceHolder*****";
@@ -245,7 +245,7 @@ namespace SolbeVia.IotaReader.Common
 
     public void GetText()
     {
-      CurrentText = _repository.GetTextAsync();
+      CurrentText = _repository.GetText();
     }
 
     private void SetFontFamily(string font)
@@ -273,16 +273,16 @@ namespace SolbeVia.IotaReader.Common
     {
       if (a == null) throw new ArgumentNullException("a");
       if (b == null) throw new ArgumentNullException("b");
-      var hashSet = new List<HtmlNode>();
+      var ancestors = new List<HtmlNode>();
       while (a != null)
       {
-        hashSet.Add(a);
+        ancestors.Add(a);
         a = a.ParentNode;
       }
 
       while (b != null)
       {
-        if (hashSet.Contains(b)) return b;
+        if (ancestors.Contains(b)) return b;
         b = b.ParentNode;
       }
       return null;
@@ -314,7 +314,7 @@ namespace SolbeVia.IotaReader.Common
         int resultIndex = 0;
 
         document.LoadHtml(cleanContent);
-        var textNodesNew = new List<HtmlNode>();
+        var nodeOfChar = new List<HtmlNode>();
         HtmlNodeCollection textNodes = document.DocumentNode.SelectNodes("//body/descendant-or-self::*[not(self::script or self::style)]/text()[not(normalize-space(.)='')]") ?? new HtmlNodeCollection(null);
 
         var sb = new StringBuilder();
@@ -326,20 +326,20 @@ namespace SolbeVia.IotaReader.Common
           if (insertSpace) sb.Append(" ");
           for (int j = 0; j < n.InnerHtml.Length; j++)
           {
-            textNodesNew.Add(n);
+            nodeOfChar.Add(n);
           }
-          if (insertSpace) textNodesNew.Add(n);
+          if (insertSpace) nodeOfChar.Add(n);
         }
-        var textNode = sb.ToString();
+        var plainText = sb.ToString();
 
         var startPos = 0;
-        var pos = textNode.IndexOf(text, startPos, StringComparison.OrdinalIgnoreCase);
+        var pos = plainText.IndexOf(text, startPos, StringComparison.OrdinalIgnoreCase);
 
         var touchedNodes = new HashSet<HtmlNode>();
         while (pos != -1)
         {
-          var start = textNodesNew[pos];
-          var end = textNodesNew[pos + text.Length - 1];
+          var start = nodeOfChar[pos];
+          var end = nodeOfChar[pos + text.Length - 1];
           var ancestor = Ancestor(start, end);
           if (ancestor != null)
           {
@@ -371,8 +371,7 @@ namespace SolbeVia.IotaReader.Common
                     if (!text.Contains(" "))
                     {
                       var split = StripBreaks(start.InnerText).Split(' ');
-                      var headIndex = 0;
-                      headIndex = Array.FindIndex(split, t => t.IndexOf(text, StringComparison.InvariantCultureIgnoreCase) >= 0);
+                      var headIndex = Array.FindIndex(split, t => t.IndexOf(text, StringComparison.InvariantCultureIgnoreCase) >= 0);
                       var sb3 = new StringBuilder();
                       for (int j = Math.Max(0, headIndex - 3); j < headIndex; j++)
                       {
@@ -390,7 +389,7 @@ namespace SolbeVia.IotaReader.Common
                                         {
                                           Chapter = chapter,
                                           ShortText = new[] { shortStart, text, shortEnd },
-                                          MagicClass = string.Format("SearchResult{0}", resultIndex)
+                                          CssClass = string.Format("SearchResult{0}", resultIndex)
                                         });
                     sxPos = sxIndex + text.Length + sx.Length - length;
                     sxIndex = sx.IndexOf(text, sxPos, StringComparison.OrdinalIgnoreCase);
@@ -403,7 +402,7 @@ namespace SolbeVia.IotaReader.Common
               {
                 int startIndex = ancestor.ChildNodes.IndexOf(start);
                 int endIndex = ancestor.ChildNodes.IndexOf(end);
-                var lngths = text.Split(' ');
+                var words = text.Split(' ');
                 bool first = true;
                 bool foundNodeStart = false;
                 for (int j = startIndex; j <= endIndex; j++)
@@ -411,9 +410,9 @@ namespace SolbeVia.IotaReader.Common
                   var node = ancestor.ChildNodes[j];
                   var sx = node.InnerHtml;
                   int sxPos = 0;
-                  for (int k = 0; k < lngths.Length; k++)
+                  for (int k = 0; k < words.Length; k++)
                   {
-                    var word = lngths[k];
+                    var word = words[k];
                     int sxIndex = sx.IndexOf(word, sxPos, StringComparison.OrdinalIgnoreCase);
                     while (sxIndex != -1)
                     {
@@ -460,14 +459,14 @@ namespace SolbeVia.IotaReader.Common
                                       {
                                         Chapter = chapter,
                                         ShortText = new string[] { null, text, null },
-                                        MagicClass = string.Format("SearchResult{0}", resultIndex)
+                                        CssClass = string.Format("SearchResult{0}", resultIndex)
                                       });
                 }
               }
             }
           }
           startPos = pos + text.Length;
-          pos = textNode.IndexOf(text, startPos, StringComparison.OrdinalIgnoreCase);
+          pos = plainText.IndexOf(text, startPos, StringComparison.OrdinalIgnoreCase);
         }
         chapter.Content = document.DocumentNode.OuterHtml;
       }
@@ -554,7 +553,7 @@ namespace SolbeVia.IotaReader.Common
       item.OpenDate = DateTime.Now;
       _repository.SaveAsync(item).Wait();
       
-        var p = item.LastPageNumber;
+        var lastPage = item.LastPageNumber;
 
       _currentEpub = _repository.GetEpubFileAsync(item.Id).Result;
 
@@ -566,9 +565,9 @@ namespace SolbeVia.IotaReader.Common
         _chapterLoaded = false;
       }
       CurrentChapter = item.LastChapterId != 0 ? _chapters.Single(c => c.Id == item.LastChapterId) : item.Chapters[0];
-      if (p != 0)
+      if (lastPage != 0)
       {
-        CurrentPage = p;
+        CurrentPage = lastPage;
       }
     });
     }
@@ -716,7 +715,7 @@ namespace SolbeVia.IotaReader.Common
       {
         replacedContent = replacedContent.Replace(START_PAGE_PLACEHOLDER, !_chapterLoaded ? _currentLibraryItem.LastPageNumber.ToString() : "0");
       }
-      replacedContent = replacedContent.Replace(SLIDE_STATUS, _slideStatus.ToString());
+      replacedContent = replacedContent.Replace(SLIDE_STATUS_PLACEHOLDER, _slideStatus.ToString());
       replacedContent = replacedContent.Replace(BODY_CLASS_PLACEHOLDER, BodyClassToClassName(_config.BodyClass));
       replacedContent = replacedContent.Replace(ZOOM_PLACEHOLDER, _config.Zoom.ToString());
       replacedContent = replacedContent.Replace(FONTS_PLACEHOLDER, _config.Font);

@@ -41,10 +41,10 @@ namespace SolbeVia.IotaReader.Desktop
         #endregion
 
         #region IRepository
-        public Task SaveAsync<T>(T entity, string line, bool t) where T : class
+        public Task SaveAsync<T>(T entity, string line, bool isLine) where T : class
         {
             // NOTE: no posting back to the backend in method right now.
-            return _store.SaveAsync(entity, line, t);
+            return _store.SaveAsync(entity, line, isLine);
         }
         public Task SaveAsync<T>(T entity) where T : class
         {
@@ -107,9 +107,9 @@ namespace SolbeVia.IotaReader.Desktop
         {
             return await _store.GetLanguagesAsync();
         }
-        public string GetTextAsync()
+        public string GetText()
         {
-            return _store.GetTextAsync();
+            return _store.GetText();
         }
 
         public async Task<IEnumerable<Folder>> GetFoldersAsync()
@@ -172,7 +172,7 @@ namespace SolbeVia.IotaReader.Desktop
                 var random = new System.Random();
                 // All cover downloads are awaited, so the products are saved below with their
                 // covers, and a failed download faults this call.
-                await Task.WhenAll(products.OrderBy(x => random.Next()).Select(ProductSync));
+                await Task.WhenAll(products.OrderBy(x => random.Next()).Select(DownloadCoverAsync));
             }
             if (_storeRemoteEntities)
             {
@@ -184,7 +184,7 @@ namespace SolbeVia.IotaReader.Desktop
             return products;
         }
 
-        private async Task ProductSync(LibraryItem product)
+        private async Task DownloadCoverAsync(LibraryItem product)
         {
             await _backendProxy.GetCoverImageAsync(product);
         }
@@ -243,19 +243,19 @@ namespace SolbeVia.IotaReader.Desktop
         public async Task<byte[]> GetPrivateKeyAsync()
         {
             // if there is one in the store, return it...
-            var pk = await _store.GetPrivateKeyAsync();
+            var privateKey = await _store.GetPrivateKeyAsync();
             // An empty stored key is treated as missing, and the key is fetched from the backend
             // with the current session.
-            if (pk != null && pk.Any())
+            if (privateKey != null && privateKey.Any())
             {
-                return pk;
+                return privateKey;
             }
-            pk = await _backendProxy.GetPrivateKeyAsync(_sessionManager.Session);
+            privateKey = await _backendProxy.GetPrivateKeyAsync(_sessionManager.Session);
             if (_storeRemoteEntities)
             {
-                await _store.WritePrivateKeyAsync(pk);
+                await _store.WritePrivateKeyAsync(privateKey);
             }
-            return pk;
+            return privateKey;
         }
 
         public Task WriteEpubAsync(byte[] buff, int libraryItemId)

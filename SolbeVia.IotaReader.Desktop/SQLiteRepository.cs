@@ -190,11 +190,11 @@ namespace SolbeVia.IotaReader.Desktop
             return Task.Factory.StartNew(() => { Save((dynamic)entity); });
         }
 
-        public Task SaveAsync<T>(T entity, string line, bool b) where T : class
+        public Task SaveAsync<T>(T entity, string line, bool isLine) where T : class
         {
             // The dynamic call binds to Save(string, string, bool), so the entity must be a string
             // at run time.
-            return Task.Factory.StartNew(() => { Save((dynamic)entity, line, b); });
+            return Task.Factory.StartNew(() => { Save((dynamic)entity, line, isLine); });
         } 
 
         public Task DeleteAsync<T>(T entity) where T : class
@@ -213,25 +213,25 @@ namespace SolbeVia.IotaReader.Desktop
                                              {
                                                  if (typeof (T) == typeof (ProcessName))
                                                  {
-                                                     return (object) GetProcessName(id) as T;
+                                                     return GetProcessName(id) as T;
                                                  }
                                                  if (typeof (T) == typeof (ProductType))
                                                  {
-                                                     return (object) GetProductType(id) as T;
+                                                     return GetProductType(id) as T;
                                                  }
                                                  if (typeof (T) == typeof (Folder))
                                                  {
-                                                     return (object) GetFolder(id) as T;
+                                                     return GetFolder(id) as T;
                                                  }
                                                  if (typeof (T) == typeof (LibraryItem))
                                                  {
                                                      // Items loaded through this path never carry a cover
                                                      // image; LoadCoverImageAsync fills it later.
-                                                     return (object) GetLibraryItem(id, false) as T;
+                                                     return GetLibraryItem(id, false) as T;
                                                  }
                                                  if (typeof (T) == typeof (Languages))
                                                  {
-                                                     return (object)GetLanguages() as T;
+                                                     return GetLanguages() as T;
                                                  }
                                                  return null;
                                              });
@@ -321,12 +321,12 @@ namespace SolbeVia.IotaReader.Desktop
 
                     // Returns an empty Languages object, not null, when the table has no rows;
                     // GetLanguages returns null in that case.
-                    var console = new Languages {};
+                    var languages = new Languages {};
                     using (var reader = command.ExecuteReader())
                     {
                         if (reader.Read())
                         {
-                            console = ReadLanguages(reader);
+                            languages = ReadLanguages(reader);
                         }
                     }
 
@@ -335,7 +335,7 @@ namespace SolbeVia.IotaReader.Desktop
                         connection.Close();
                     }
 
-                    return console;
+                    return languages;
                 }
             });
         }
@@ -343,10 +343,10 @@ namespace SolbeVia.IotaReader.Desktop
 
 
         /// <summary>
-        /// Runs synchronously despite its name. Reads Num from the Espeak row with Id 1 and returns
+        /// Reads Num from the Espeak row with Id 1 and returns
         /// an empty string when that row is absent.
         /// </summary>
-        public string GetTextAsync()
+        public string GetText()
         {
 
             var connection = _connection ?? new SQLiteConnection(_database);
@@ -359,12 +359,12 @@ namespace SolbeVia.IotaReader.Desktop
 
 
  
-                var str = "";
+                var text = "";
                 using (var reader = command.ExecuteReader())
                 {
                     if (reader.Read())
                     {
-                        str = ReadText(reader);
+                        text = ReadText(reader);
                     }
                 }
 
@@ -373,7 +373,7 @@ namespace SolbeVia.IotaReader.Desktop
                     connection.Close();
                 }
 
-                return str;
+                return text;
             }
         }
 
@@ -1204,7 +1204,7 @@ namespace SolbeVia.IotaReader.Desktop
                 connection.Close();
             }
         }
-        private void Save(string text, string line, bool lineortext)
+        private void Save(string text, string line, bool isLine)
         {
             var connection = _connection ?? new SQLiteConnection(_database);
             OpenConnection(connection);
@@ -1212,10 +1212,10 @@ namespace SolbeVia.IotaReader.Desktop
             using (var command = connection.CreateCommand())
             {
 
-                // When lineortext is false the second argument goes into Num; when true the first
+                // When isLine is false the second argument goes into Num; when true the first
                 // argument goes into TLine. Both only touch the row with Id 1, so nothing changes
                 // if that row is missing.
-                if (!lineortext)
+                if (!isLine)
                 {
 
                     command.Transaction = _transaction;

@@ -38,24 +38,24 @@ namespace SolbeVia.IotaReader.Desktop.Views
         private ManualResetEvent _shutdownEvent = new ManualResetEvent(false);
         private ManualResetEvent _pauseEvent = new ManualResetEvent(true);
         private int _lineCount = 0;
-        private string _espeakPath = AppDomain.CurrentDomain.BaseDirectory.ToString();
-        string _espeakPath2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IotaReader");
+        private string _espeakPath = AppDomain.CurrentDomain.BaseDirectory;
+        string _espeakTextFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IotaReader");
         private int _lineFrom = 0;
         private bool _new = false;
         bool _stop = false;
         static bool _stopped = true;
-        List<string> contList = null;
-        int _pagesCount2;
+        List<string> _chapterContents = null;
+        int _formattedChapterCount;
         static BackgroundWorker bw = new BackgroundWorker();
         WebBrowser wb = new WebBrowser();
         int _lastChapterId;
-        private List<Common.Pages> _lp;
+        private List<Common.Pages> _chapterPages;
         private bool _slideLoaded = false;
         private bool _slideStatus = true;
         private Chapter toChapter;
         private int _toPage = 0;
         private int _valuePage = 0;
-        private int _v = 0;
+        private int _pageOffset = 0;
         public Process _process;
         private string _currentText;
 
@@ -88,7 +88,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
 					return;
 				}
 
-				BookReaderWeb.InvokeScript("goToSearchResult", new object[]{result.MagicClass});
+				BookReaderWeb.InvokeScript("goToSearchResult", new object[]{result.CssClass});
 			};
 
 			_browserEvents.OnNextChapter += () =>
@@ -184,22 +184,21 @@ namespace SolbeVia.IotaReader.Desktop.Views
             // chapter that fails to format only shows a message box and does not stop the loop.
             _browserEvents.OnPageLoaded += () =>
              {
-                 _lp = PagesList.GetPages();
+                 _chapterPages = PagesList.GetPages();
 
-                 if(_lp.Count == 0)
+                 if(_chapterPages.Count == 0)
                  {
                      PagesList.ClearList();
-                     System.Collections.Generic.IList<Chapter> chapters = ViewModel._chapters;
 
-                     contList = new List<string>();
-                    _pagesCount2 = 0;
-                     foreach (Chapter chapter in chapters)
+                     _chapterContents = new List<string>();
+                    _formattedChapterCount = 0;
+                     foreach (Chapter chapter in ViewModel._chapters)
                      {
                         try
                          {
                             string content = ViewModel.FormatChapterContent2(ViewModel.GetChapterContent(chapter), chapter.Id);
-                            contList.Add(content);
-                            _pagesCount2 += 1;
+                            _chapterContents.Add(content);
+                            _formattedChapterCount += 1;
                          }
                         catch (Exception ex)
                          {
@@ -208,14 +207,14 @@ namespace SolbeVia.IotaReader.Desktop.Views
 
                         _lastChapterId = chapter.Id;
                      }
-                     DoSomethingAsynchronous();
+                     CountChapterPages();
 
                  }
-                 // The slider position comes from _v after ChangePage. When GoToPage set
+                 // The slider position comes from _pageOffset after ChangePage. When GoToPage set
                  // _valuePage, that value is used once and then cleared.
                  if (_valuePage == 0 && PagesList.ItemExists(_lastChapterId))
                  {
-                     BookReaderWeb.InvokeScript("showSlider", TotalPages(), CurrPage(_v), ViewModel.CurrentChapter.Title);
+                     BookReaderWeb.InvokeScript("showSlider", TotalPages(), CurrPage(_pageOffset), ViewModel.CurrentChapter.Title);
                  }
                  else if (PagesList.ItemExists(_lastChapterId) && _valuePage != 0)
                  {
@@ -266,7 +265,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
        private void ChangePage(int v)
        {
            Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ContextIdle);
-           _v = v;
+           _pageOffset = v;
        }
 
        private void ChangeItem()
@@ -278,17 +277,17 @@ namespace SolbeVia.IotaReader.Desktop.Views
        }
 
 		/// <summary>
-		/// Total number of pages over all chapters. It also refreshes _lp, sorted by chapter id,
-		/// which CurrPage and GoToPage then walk.
+		/// Total number of pages over all chapters. It also refreshes _chapterPages, sorted by
+		/// chapter id, which CurrPage and GoToPage then walk.
 		/// </summary>
 		private int TotalPages()
 		{
 			int count = 0;
 			
-			_lp = PagesList.GetPages();
-			_lp = _lp.OrderBy(x => x.Id).ToList();
+			_chapterPages = PagesList.GetPages();
+			_chapterPages = _chapterPages.OrderBy(x => x.Id).ToList();
 
-			foreach (Common.Pages p in _lp)
+			foreach (Common.Pages p in _chapterPages)
 			{
 				count += p.Count;
 			}
@@ -310,7 +309,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
 			{
 				curr = PagesList.GetPage(currId).Count + value;
 			}
-			foreach (Common.Pages p in _lp)
+			foreach (Common.Pages p in _chapterPages)
 			{
 				if (p.Id == currId)
 				{
@@ -333,7 +332,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
 			int count = 0;
 			int pageId = 0;
 			int startCount = 0;
-			foreach (Common.Pages p in _lp)
+			foreach (Common.Pages p in _chapterPages)
 			{
 				if (value >= count && value <= (count + p.Count))
 				{
@@ -540,17 +539,16 @@ namespace SolbeVia.IotaReader.Desktop.Views
 			SettingsContainer.Background = Brushes.Black;
 		}
 
-        public void DoSomethingAsynchronous()
+        public void CountChapterPages()
         {
 
-            for (int i = 0; i < _pagesCount2; i++)
+            for (int i = 0; i < _formattedChapterCount; i++)
             {
                 // Lets earlier work run at ContextIdle before each chapter is loaded into the
                 // hidden browser.
                 this.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.ContextIdle);
-                this.BookReaderWeb2.NavigateToString(contList[i]);
-                ObjectForScriptingHelper objForScriptingHelper = new ObjectForScriptingHelper(this.BookReaderWeb2);
-                this.BookReaderWeb2.ObjectForScripting = objForScriptingHelper;
+                this.BookReaderWeb2.NavigateToString(_chapterContents[i]);
+                this.BookReaderWeb2.ObjectForScripting = new ObjectForScriptingHelper(this.BookReaderWeb2);
             }
 
         }
@@ -645,7 +643,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
 
 			var result = e.AddedItems[0] as SearchResult;
 
-			BookReaderWeb.InvokeScript("goToSearchResult", new object[]{result.MagicClass});
+			BookReaderWeb.InvokeScript("goToSearchResult", new object[]{result.CssClass});
 		}
 
 		private void SearchToggle_Unchecked(object sender, RoutedEventArgs e)
@@ -666,7 +664,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
 			var item = FontChooser.SelectedItem as ComboBoxItem;
 			var value = item.FontFamily.ToString();
 
-			(ViewModel).SetFontFamilyCommand.Execute(value);
+			ViewModel.SetFontFamilyCommand.Execute(value);
 			BookReaderWeb.InvokeScript("fontChanger", value);
 		}
 
@@ -794,8 +792,8 @@ namespace SolbeVia.IotaReader.Desktop.Views
                     }
                     // The line is handed to eSpeak through a UTF-8 file in the user's application
                     // data folder, and the same file is rewritten for every line.
-                    File.WriteAllText(_espeakPath2 + "\\test0.txt", line, Encoding.UTF8);
-                    process.StartInfo.Arguments = "-vka+fka --path=\"" + _espeakPath + "\\espeak\" -b1 -f \"" + _espeakPath2 + "\\test0.txt\"";
+                    File.WriteAllText(_espeakTextFolder + "\\test0.txt", line, Encoding.UTF8);
+                    process.StartInfo.Arguments = "-vka+fka --path=\"" + _espeakPath + "\\espeak\" -b1 -f \"" + _espeakTextFolder + "\\test0.txt\"";
                 }
                 catch (Exception noLine)
                 {
@@ -826,7 +824,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
                 }
                 // Reads all of standard output before WaitForExit, so a full output pipe cannot
                 // block the child while this thread waits.
-                string result = process.StandardOutput.ReadToEnd();
+                process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 process.Close();
                 

@@ -182,7 +182,7 @@ namespace SolbeVia.IotaReader.Tests
             _reader.CurrentPage = 2;
 
             _reader.WriteTextCommand.Execute("Maren Holt woke before the gulls.");
-            await Fixtures.Until(() => _repository.GetTextAsync() != string.Empty);
+            await Fixtures.Until(() => _repository.GetText() != string.Empty);
             _reader.GetTextCommand.Execute(null);
 
             Assert.Equal(_reader.CurrentChapter.Id + "_2", _reader.CurrentText);
