@@ -476,12 +476,9 @@ namespace SolbeVia.IotaReader.Common
             IEnumerable<Chapter> chapters;
             using (var tocStream = chaptersItem.Open())
               chapters = this._contentReader.Parse(tocStream);
-            // The key entry is read whole into a buffer sized from its uncompressed length; the
-            // cast to int limits it to 2 GB.
+            // The key entry is read whole.
             var keyItem = archive.Entries.Single(z => z.Name == EPUB_KEY_FILE);
-            var keyData = new byte[keyItem.Length];
-            using (var keyStream = keyItem.Open())
-              keyStream.CopyTo(new MemoryStream(keyData));
+            var keyData = keyItem.ReadAllBytes();
 
 
 

@@ -596,9 +596,7 @@ namespace SolbeVia.IotaReader.Common
         var fileParts = filePath.Split('/');
         var fileName = fileParts[fileParts.Length - 1];
         var file = zip.Entries.Single(f => f.Name == fileName);
-        var buf = new byte[file.Length];
-        using (var fileStream = file.Open())
-          fileStream.CopyTo(new MemoryStream(buf));
+        var buf = file.ReadAllBytes();
         var base64String = Convert.ToBase64String(buf);
         html = html.Replace(filePath, string.Format("data:image/jpg;base64,{0}", base64String));
         searchStart = fileEnd;
@@ -620,9 +618,7 @@ namespace SolbeVia.IotaReader.Common
         searchStart = fileEnd;
         try
         {
-          var buf = new byte[file.Length];
-          using (var fileStream = file.Open())
-            fileStream.CopyTo(new MemoryStream(buf));
+          var buf = file.ReadAllBytes();
           var base64String = Convert.ToBase64String(buf);
           html = html.Replace(filePath, string.Format("data:image/jpg;base64,{0}", base64String));
         }
@@ -643,14 +639,10 @@ namespace SolbeVia.IotaReader.Common
       {
         var file = zip.Entries.FirstOrDefault(z => z.Name == chapter.Source);
         var keyFile = zip.Entries.Single(z => z.Name == EPUB_KEY_FILE);
-        var keyContent = new byte[keyFile.Length];
-        using (var keyStream = keyFile.Open())
-          keyStream.CopyTo(new MemoryStream(keyContent));
+        var keyContent = keyFile.ReadAllBytes();
         
         var epubKey = _cryptoProvider.DecryptEpubKey(keyContent, _privateKey);
-        var fileContent = new byte[file.Length];
-        using (var fileStream = file.Open())
-          fileStream.CopyTo(new MemoryStream(fileContent));
+        var fileContent = file.ReadAllBytes();
 
         if (chapter.Source.ToLower().Contains("cover"))
         {
@@ -684,9 +676,7 @@ namespace SolbeVia.IotaReader.Common
       var zip = new ZipArchive(new MemoryStream(_currentEpub));
       var styleFile = zip.Entries.Single(z => z.Name == CSS_FILE_NAME);
 
-      var fileContent = new byte[styleFile.Length];
-      using (var styleStream = styleFile.Open())
-        styleStream.CopyTo(new MemoryStream(fileContent));
+      var fileContent = styleFile.ReadAllBytes();
       styleContent = Encoding.UTF8.GetString(fileContent, 0, fileContent.Length);
 
       string template = Resources.ReaderContentTemplate;
@@ -737,9 +727,7 @@ namespace SolbeVia.IotaReader.Common
       var zip = new ZipArchive(new MemoryStream(_currentEpub));
       var styleFile = zip.Entries.Single(z => z.Name == CSS_FILE_NAME);
 
-      var fileContent = new byte[styleFile.Length];
-      using (var styleStream = styleFile.Open())
-        styleStream.CopyTo(new MemoryStream(fileContent));
+      var fileContent = styleFile.ReadAllBytes();
       styleContent = Encoding.UTF8.GetString(fileContent, 0, fileContent.Length);
 
       string template = Resources.ReaderContentTemplate2;
