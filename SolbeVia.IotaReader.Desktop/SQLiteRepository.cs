@@ -343,8 +343,8 @@ namespace SolbeVia.IotaReader.Desktop
 
 
         /// <summary>
-        /// Reads Num from the Espeak row with Id 1 and returns
-        /// an empty string when that row is absent.
+        /// Reads Num from the Espeak row with Id 1 and returns an empty string when that row is
+        /// absent.
         /// </summary>
         public string GetText()
         {

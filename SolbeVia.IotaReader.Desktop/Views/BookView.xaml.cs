@@ -45,7 +45,6 @@ namespace SolbeVia.IotaReader.Desktop.Views
         bool _stop = false;
         static bool _stopped = true;
         List<string> _chapterContents = null;
-        int _formattedChapterCount;
         static BackgroundWorker bw = new BackgroundWorker();
         WebBrowser wb = new WebBrowser();
         int _lastChapterId;
@@ -191,14 +190,12 @@ namespace SolbeVia.IotaReader.Desktop.Views
                      PagesList.ClearList();
 
                      _chapterContents = new List<string>();
-                    _formattedChapterCount = 0;
                      foreach (Chapter chapter in ViewModel._chapters)
                      {
                         try
                          {
                             string content = ViewModel.FormatChapterContent2(ViewModel.GetChapterContent(chapter), chapter.Id);
                             _chapterContents.Add(content);
-                            _formattedChapterCount += 1;
                          }
                         catch (Exception ex)
                          {
@@ -542,7 +539,7 @@ namespace SolbeVia.IotaReader.Desktop.Views
         public void CountChapterPages()
         {
 
-            for (int i = 0; i < _formattedChapterCount; i++)
+            for (int i = 0; i < _chapterContents.Count; i++)
             {
                 // Lets earlier work run at ContextIdle before each chapter is loaded into the
                 // hidden browser.
